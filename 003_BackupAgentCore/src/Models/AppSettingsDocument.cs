@@ -111,3 +111,73 @@ public class ScheduleStorageSettings
     public string Time { get; set; } = "02:00";
     public bool RunImmediatelyOnStartup { get; set; }
 }
+
+public class BackupStorageSettings
+{
+    /// <summary>
+    /// Source of the single default job used when Jobs is empty.
+    /// </summary>
+    public string Path { get; set; } = string.Empty;
+    public bool LocalBackupEnabled { get; set; }
+    public string LocalPath { get; set; } = string.Empty;
+    public int MaxPartSizeMB { get; set; } = 45;
+    public int MaxRetryCount { get; set; } = 3;
+    public bool DeleteTemporaryFiles { get; set; } = true;
+}
+
+public class ProxyStorageSettings
+{
+    public bool Enabled { get; set; }
+    /// <summary>
+    /// A ProxyType name; anything unknown counts as None.
+    /// </summary>
+    public string Type { get; set; } = "None";
+    public string Host { get; set; } = string.Empty;
+    public int Port { get; set; }
+    public string Username { get; set; } = string.Empty;
+    public string PasswordEncrypted { get; set; } = string.Empty;
+}
+
+public class S3StorageSettings
+{
+    public bool Enabled { get; set; }
+    public string EndpointUrl { get; set; } = string.Empty;
+    public string BucketName { get; set; } = string.Empty;
+    public string Region { get; set; } = "us-east-1";
+    public string KeyPrefix { get; set; } = string.Empty;
+    public string AccessKeyIdEncrypted { get; set; } = string.Empty;
+    public string SecretAccessKeyEncrypted { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// There is no switch: each job chooses FTP with SendToFtp.
+/// </summary>
+public class FtpStorageSettings
+{
+    public string Host { get; set; } = string.Empty;
+    public int Port { get; set; } = 21;
+    public string Username { get; set; } = string.Empty;
+    public string PasswordEncrypted { get; set; } = string.Empty;
+    /// <summary>
+    /// "Auto", "Explicit" or "None".
+    /// </summary>
+    public string EncryptionMode { get; set; } = "Auto";
+    public bool AcceptAnyCertificate { get; set; }
+    public string RemotePath { get; set; } = "/";
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool IsConfigured => !string.IsNullOrWhiteSpace(Host) && !string.IsNullOrWhiteSpace(Username);
+}
+
+/// <summary>
+/// Per-job retention applied after each successful run: the newest run of each of the last
+/// KeepDaily days, KeepWeekly weeks and KeepMonthly months is kept. The newest successful run is
+/// always kept.
+/// </summary>
+public class RetentionPolicyDefinition
+{
+    public bool Enabled { get; set; }
+    public int KeepDaily { get; set; } = 7;
+    public int KeepWeekly { get; set; } = 4;
+    public int KeepMonthly { get; set; } = 6;
+}
