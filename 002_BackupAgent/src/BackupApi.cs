@@ -135,9 +135,9 @@ public static class BackupApi
         app.MapPost("/api/license", (LicenseRequest request, LicenseService licenseService) =>
         {
             var result = licenseService.Activate(request.Text ?? string.Empty);
-            // Only an Active result counts as success; every other state returns the licence view
+            // Only a Valid result counts as success; every other state returns the licence view
             // with 400.
-            return result.State == Core.Licensing.LicenseState.Active
+            return result.State == Core.Licensing.LicenseState.Valid
                 ? Results.Ok(LicenseView(result))
                 : Results.BadRequest(LicenseView(result));
         });
@@ -253,9 +253,9 @@ public static class BackupApi
                     // Host is compared trimmed and case-insensitively, port exactly, and username
                     // case-sensitively; a mismatch on any of them tests with an empty password.
                     var sameServer =
-                        string.Equals(saved.FtpHost?.Trim(), ftpHost.Trim(), StringComparison.OrdinalIgnoreCase) &&
-                        saved.FtpPort == request.Port &&
-                        string.Equals(saved.FtpUsername, ftpUsername, StringComparison.Ordinal);
+                        string.Equals(saved.Document.Ftp.Host?.Trim(), ftpHost.Trim(), StringComparison.OrdinalIgnoreCase) &&
+                        saved.Document.Ftp.Port == request.Port &&
+                        string.Equals(saved.Document.Ftp.Username, ftpUsername, StringComparison.Ordinal);
                     ftpPassword = sameServer ? saved.FtpPassword ?? string.Empty : string.Empty;
                 }
                 else

@@ -190,7 +190,7 @@ public sealed class BackupCoordinator
         UpdateJobState(job.Id, trigger, result);
 
         // After a successful run, enforce this job's own retention policy (if enabled).
-        if ((result.Status is BackupJobStatus.Success or BackupJobStatus.Partial) && job.Retention.Enabled)
+        if ((result.Status is BackupJobStatus.Success or BackupJobStatus.PartialSuccess) && job.Retention.Enabled)
         {
             try { await _cleanupService.ApplyJobRetentionAsync(configuration, job, cancellationToken); }
             catch (Exception ex) when (ex is not OperationCanceledException)
@@ -221,7 +221,7 @@ public sealed class BackupCoordinator
                 state.LastRunUtc = now;
                 state.LastStatus = result.Status.ToString();
 
-                if (result.Status is BackupJobStatus.Success or BackupJobStatus.Partial)
+                if (result.Status is BackupJobStatus.Success or BackupJobStatus.PartialSuccess)
                 {
                     state.LastSuccessUtc = now;
                     state.RetryCount = 0;

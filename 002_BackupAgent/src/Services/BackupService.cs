@@ -617,7 +617,7 @@ public class BackupService : IBackupService
                 settings.MaxRetryCount,
                 cancellationToken,
                 onRetry: () => retries++,
-                name: name);
+                targetFileName: name);
 
             // The recorded size is that of the uploaded file, which is the encrypted size when
             // encryption is on.
@@ -702,8 +702,8 @@ public class BackupService : IBackupService
                             settings.MaxRetryCount,
                             cancellationToken,
                             onRetry: () => retries++,
-                            relativeDirectory: file.RelativePath,
-                            name: Path.GetFileName(file.RelativePath) + ".enc");
+                            sourceRelativePath: file.RelativePath,
+                            targetFileName: Path.GetFileName(file.RelativePath) + ".enc");
                     }
                     finally
                     {
@@ -718,8 +718,8 @@ public class BackupService : IBackupService
                         settings.MaxRetryCount,
                         cancellationToken,
                         onRetry: () => retries++,
-                        relativeDirectory: file.RelativePath,
-                        name: Path.GetFileName(file.RelativePath));
+                        sourceRelativePath: file.RelativePath,
+                        targetFileName: Path.GetFileName(file.RelativePath));
                 }
 
                 result.RetryCount += retries;

@@ -150,7 +150,7 @@ public sealed class LicenseService
         bool active = nowUtc < endsAt;
         return new LicenseStatus
         {
-            State = active ? LicenseState.TrialActive : LicenseState.TrialExpired,
+            State = active ? LicenseState.Trial : LicenseState.TrialExpired,
             MachineId = machineId,
             TrialEndsAtUtc = endsAt,
             DaysLeft = active ? Math.Max(1, (int)Math.Ceiling((endsAt - nowUtc).TotalDays)) : 0

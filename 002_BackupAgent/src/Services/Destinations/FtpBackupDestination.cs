@@ -65,7 +65,7 @@ public static class FtpBackupDestination
             await client.Connect(cancellationToken);
             // FtpVerify.None: integrity is left to the caller, for example the decryption or
             // archive checks during restore.
-            var status = await client.DownloadFile(destinationPath, remotePath, FtpLocalExists.Overwrite, FtpVerify.None, cancellationToken: cancellationToken);
+            var status = await client.DownloadFile(destinationPath, remotePath, FtpLocalExists.Overwrite, FtpVerify.None, token: cancellationToken);
             if (status != FtpStatus.Success)
             {
                 throw new IOException($"FTP download returned {status}.");
@@ -92,7 +92,7 @@ public static class FtpBackupDestination
             // A random probe name keeps concurrent tests from colliding; writing and deleting it
             // proves write and delete rights, not just login.
             var probe = CombineRemote(root, $".backupai-test-{Guid.NewGuid():N}");
-            await client.UploadBytes(Encoding.UTF8.GetBytes("ok"), probe, FtpRemoteExists.Overwrite, false, cancellationToken: cancellationToken);
+            await client.UploadBytes(Encoding.UTF8.GetBytes("ok"), probe, FtpRemoteExists.Overwrite, false, token: cancellationToken);
             await client.DeleteFile(probe, cancellationToken);
             var encrypted = client.IsEncrypted;
             await client.Disconnect(cancellationToken);
@@ -267,7 +267,7 @@ public sealed class FtpUploadSession : IAsyncDisposable
             try
             {
                 var client = await ConnectAsync(cancellationToken);
-                var status = await client.UploadFile(localPath, partialPath, FtpRemoteExists.Overwrite, true, FtpVerify.None, cancellationToken: cancellationToken);
+                var status = await client.UploadFile(localPath, partialPath, FtpRemoteExists.Overwrite, true, FtpVerify.None, token: cancellationToken);
                 if (status != FtpStatus.Success)
                 {
                     throw new IOException($"FTP upload returned {status}.");

@@ -1,0 +1,6 @@
+namespace BackupAgent.Services.Bots;
+
+public sealed class BotCommandHandler
+{
+    public BotCommandHandler() => throw new NotSupportedException("Bot commands are written in issue #6.");
+}
