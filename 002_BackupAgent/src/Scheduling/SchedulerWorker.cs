@@ -6,7 +6,7 @@ using Microsoft.Extensions.Hosting;
 namespace BackupAgent.Scheduling;
 
 /// <summary>
-/// Hosted scheduler. Marks the service Running, queues every enabled job once at start when
+/// Hosted scheduler. Marks the service Running, queues every scheduled job once at start when
 /// Schedule.RunImmediatelyOnStartup is set, and then on every tick keeps each scheduled job's
 /// next due time (local-time schedules, stored in UTC), queues the job with trigger "Scheduled"
 /// when it is due and "Retry" when its retry time has passed, and reports the earliest next run.
@@ -38,9 +38,12 @@ public sealed class SchedulerWorker : BackgroundService
         _runtimeState.SetStatus("Running");
         try
         {
-            if (_settingsProvider.LoadDocument().Schedule.RunImmediatelyOnStartup)
+            var document = _settingsProvider.LoadDocument();
+            if (document.Schedule.RunImmediatelyOnStartup)
             {
-                _logger.Info($"Run on startup: {_coordinator.QueueAll("Startup")} job(s) queued.");
+                // Only scheduled jobs: a job whose schedule is off runs when asked, never by itself.
+                var queued = ScheduledJobs(document).Count(job => _coordinator.TryQueue(job.Id, "Startup"));
+                _logger.Info($"Run on startup: {queued} job(s) queued.");
             }
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
@@ -67,8 +70,7 @@ public sealed class SchedulerWorker : BackgroundService
     private void QueueDueJobs(DateTime nowUtc)
     {
         // The document alone is enough here, so no stored secret is decrypted on every tick.
-        var jobs = RuntimeSettingsProvider.GetEffectiveJobs(_settingsProvider.LoadDocument())
-            .Where(job => job.Enabled && job.Schedule.Enabled);
+        var jobs = ScheduledJobs(_settingsProvider.LoadDocument());
         var allowed = _license.GetStatus().AllowsBackup;
         // The coordinator refuses and warns on every queue attempt without a licence; the
         // scheduler warns once until backups are allowed again.
@@ -141,6 +143,9 @@ public sealed class SchedulerWorker : BackgroundService
             return trigger;
         }
     }
+
+    private static IEnumerable<BackupJobDefinition> ScheduledJobs(AppSettingsDocument document)
+        => RuntimeSettingsProvider.GetEffectiveJobs(document).Where(job => job.Enabled && job.Schedule.Enabled);
 
     private static DateTime? NextDueUtc(JobScheduleDefinition schedule)
         => ScheduleCalculator.GetNextOccurrence(schedule, DateTime.Now)?.ToUniversalTime();
