@@ -9,7 +9,8 @@ namespace BackupAgent.Scheduling;
 /// Hosted scheduler. Marks the service Running, queues every scheduled job once at start when
 /// Schedule.RunImmediatelyOnStartup is set, and then on every tick keeps each scheduled job's
 /// next due time (local-time schedules, stored in UTC), queues the job with trigger "Scheduled"
-/// when it is due and "Retry" when its retry time has passed, and reports the earliest next run.
+/// when it is due and "Retry" when its retry time has passed, reports the earliest next run and
+/// lets AlertNotifier check for missed backups.
 /// </summary>
 public sealed class SchedulerWorker : BackgroundService
 {
@@ -19,17 +20,19 @@ public sealed class SchedulerWorker : BackgroundService
     private readonly BackupDatabase _database;
     private readonly AgentRuntimeState _runtimeState;
     private readonly LicenseService _license;
+    private readonly AlertNotifier _alertNotifier;
     private readonly FileLogger _logger;
     private bool _licenseWarned;
 
     public SchedulerWorker(RuntimeSettingsProvider settingsProvider, BackupCoordinator coordinator, BackupDatabase database,
-        AgentRuntimeState runtimeState, LicenseService license, FileLogger logger)
+        AgentRuntimeState runtimeState, LicenseService license, AlertNotifier alertNotifier, FileLogger logger)
     {
         _settingsProvider = settingsProvider;
         _coordinator = coordinator;
         _database = database;
         _runtimeState = runtimeState;
         _license = license;
+        _alertNotifier = alertNotifier;
         _logger = logger;
     }
 
@@ -61,6 +64,15 @@ public sealed class SchedulerWorker : BackgroundService
             {
                 // A missing or broken settings file is retried on the next tick.
                 _logger.Error("The scheduler could not check the jobs.", ex);
+            }
+
+            try
+            {
+                await _alertNotifier.CheckAsync(stoppingToken);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _logger.Error("Missed-backup alerts could not be checked.", ex);
             }
 
             await Task.Delay(Tick, stoppingToken);

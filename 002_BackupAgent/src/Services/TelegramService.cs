@@ -100,6 +100,20 @@ public sealed class TelegramService : ITelegramService, IDisposable
     }
 
     /// <summary>
+    /// Long-polls getUpdates: waits up to <paramref name="timeoutSeconds"/> for messages from
+    /// <paramref name="offset"/> on, which also confirms every earlier update to the server.
+    /// </summary>
+    public async Task<IReadOnlyList<BotUpdate>> GetUpdatesAsync(long offset, int timeoutSeconds, CancellationToken cancellationToken)
+    {
+        var result = await CallAsync("getUpdates", JsonContent.Create(new { offset, timeout = timeoutSeconds }), cancellationToken);
+        return result.EnumerateArray().Select(update => new BotUpdate(
+                update.GetProperty("update_id").GetInt64(),
+                update.TryGetProperty("message", out var message) && message.TryGetProperty("chat", out var chat) ? chat.GetProperty("id").ToString() : null,
+                message.ValueKind == JsonValueKind.Object && message.TryGetProperty("text", out var text) ? text.GetString() : null))
+            .ToList();
+    }
+
+    /// <summary>
     /// True when getMe accepts the token. A refused token gives false; an unreachable server or
     /// proxy throws, so the caller can tell the two apart.
     /// </summary>
@@ -143,3 +157,6 @@ public sealed class TelegramService : ITelegramService, IDisposable
 
     public void Dispose() => _client.Dispose();
 }
+
+/// <summary>One received update: its id, and the chat and text of its message when it has one.</summary>
+public sealed record BotUpdate(long UpdateId, string? ChatId, string? Text);

@@ -1,8 +1,18 @@
-using Microsoft.Extensions.Hosting;
+using BackupAgent.Core.Interfaces;
+using BackupAgent.Core.Models;
 
 namespace BackupAgent.Services.Bots;
 
-public sealed class BaleStartCommandWorker : BackgroundService
+/// <summary>The Bale bot, reached directly like the Bale reports.</summary>
+public sealed class BaleStartCommandWorker : BotCommandWorker
 {
-    protected override Task ExecuteAsync(CancellationToken stoppingToken) => Task.FromException(new NotSupportedException("The Bale bot is written in issue #6."));
+    public BaleStartCommandWorker(RuntimeSettingsProvider settingsProvider, BotCommandHandler handler, ILoggerService logger)
+        : base(settingsProvider, handler, logger)
+    {
+    }
+
+    protected override BotPlatform Platform => BotPlatform.Bale;
+
+    protected override TelegramService? CreateClient(AgentConfiguration configuration)
+        => string.IsNullOrWhiteSpace(configuration.BaleBotToken) ? null : new TelegramService(configuration.BaleBotToken, new ProxySettings(), BaleNotificationService.ApiBaseUrl);
 }

@@ -1,8 +1,17 @@
-using Microsoft.Extensions.Hosting;
+using BackupAgent.Core.Interfaces;
 
 namespace BackupAgent.Services.Bots;
 
-public sealed class TelegramStartCommandWorker : BackgroundService
+/// <summary>The Telegram bot, through the configured proxy.</summary>
+public sealed class TelegramStartCommandWorker : BotCommandWorker
 {
-    protected override Task ExecuteAsync(CancellationToken stoppingToken) => Task.FromException(new NotSupportedException("The Telegram bot is written in issue #6."));
+    public TelegramStartCommandWorker(RuntimeSettingsProvider settingsProvider, BotCommandHandler handler, ILoggerService logger)
+        : base(settingsProvider, handler, logger)
+    {
+    }
+
+    protected override BotPlatform Platform => BotPlatform.Telegram;
+
+    protected override TelegramService? CreateClient(AgentConfiguration configuration)
+        => string.IsNullOrWhiteSpace(configuration.TelegramBotToken) ? null : new TelegramService(configuration.TelegramBotToken, configuration.Proxy);
 }
