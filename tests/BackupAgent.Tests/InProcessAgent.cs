@@ -25,6 +25,8 @@ public sealed class InProcessAgent : IDisposable
     public RuntimeSettingsProvider Settings { get; }
     public BackupDatabase Database { get; }
     public ApplicationLifetime Lifetime { get; } = new(NullLogger<ApplicationLifetime>.Instance);
+    public AgentRuntimeState RuntimeState { get; } = new(new AgentStateStore());
+    public LicenseService License { get; }
     public BackupCoordinator Coordinator { get; }
     public RestoreService Restore { get; }
 
@@ -32,9 +34,9 @@ public sealed class InProcessAgent : IDisposable
     {
         Settings = new RuntimeSettingsProvider(SettingsFile);
         Database = new BackupDatabase(Path.Combine(Root, "backup.db"));
-        var license = new LicenseService(Logger, Path.Combine(Root, "license.lic"), Path.Combine(Root, "trial.dat"), useRegistry: false);
-        Coordinator = new BackupCoordinator(Settings, Logger, new AgentRuntimeState(new AgentStateStore()), Database,
-            new BackupCleanupService(Settings, Database, Logger), Lifetime, license);
+        License = new LicenseService(Logger, Path.Combine(Root, "license.lic"), Path.Combine(Root, "trial.dat"), useRegistry: false);
+        Coordinator = new BackupCoordinator(Settings, Logger, RuntimeState, Database,
+            new BackupCleanupService(Settings, Database, Logger), Lifetime, License);
         Restore = new RestoreService(Database, Settings, Logger, Lifetime);
     }
 
