@@ -6,11 +6,13 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using BackupAgent;
+using BackupAgent.Core.Models;
 using Ellipse = System.Windows.Shapes.Ellipse;
 
 namespace BackupAgent.UI;
@@ -62,7 +64,7 @@ public partial class MainWindow : Window
     internal StackPanel PageNavPanel = new() { Orientation = Orientation.Horizontal };
     internal TabControl MainTabControl = new();
 
-    internal TabItem DashboardTab = new();
+    internal TabItem DashboardTab = new() { Header = "داشبورد" };
     internal TextBlock AgentStatusTextBlock = new();
     internal Border HealthBanner = new();
     internal TextBlock HealthIconTextBlock = new();
@@ -93,7 +95,7 @@ public partial class MainWindow : Window
     internal TextBlock ApiTileText = new();
     internal Ellipse ApiTileDot = new() { Width = 10, Height = 10 };
 
-    internal TabItem JobsTab = new();
+    internal TabItem JobsTab = new() { Header = "کارها" };
     internal ListBox JobsListBox = new();
     internal TextBlock JobsOverviewTextBlock = new();
     /// <summary>
@@ -144,13 +146,13 @@ public partial class MainWindow : Window
     internal Button JobEmptyStateButton = new() { Content = "افزودن" };
     internal TextBlock JobEmptyStateHint = new();
 
-    internal TabItem GeneralTab = new();
+    internal TabItem GeneralTab = new() { Header = "عمومی" };
     internal TextBox MaxPartSizeTextBox = new();
     internal TextBox MaxRetryCountTextBox = new();
     internal CheckBox DeleteTemporaryFilesCheckBox = new() { Content = "حذف فایل\u200Cهای موقت" };
     internal TextBlock GeneralStatusTextBlock = new();
 
-    internal TabItem DestinationsTab = new();
+    internal TabItem DestinationsTab = new() { Header = "فضای ابری S3" };
     internal TextBox S3EndpointTextBox = new();
     internal TextBox S3BucketTextBox = new();
     internal TextBox S3RegionTextBox = new();
@@ -160,7 +162,7 @@ public partial class MainWindow : Window
     internal Button SaveBackupButton = new() { Content = "ذخیره" };
     internal TextBlock S3StatusTextBlock = new() { TextWrapping = TextWrapping.Wrap };
 
-    internal TabItem FtpTab = new();
+    internal TabItem FtpTab = new() { Header = "FTP" };
     internal TextBox FtpHostTextBox = new();
     internal TextBox FtpPortTextBox = new();
     internal TextBox FtpUsernameTextBox = new();
@@ -174,7 +176,7 @@ public partial class MainWindow : Window
     internal Button TestFtpButton = new() { Content = "تست" };
     internal TextBlock FtpStatusTextBlock = new();
 
-    internal TabItem CleanupTab = new();
+    internal TabItem CleanupTab = new() { Header = "پاک‌سازی" };
     internal TextBox CleanupRetentionDaysTextBox = new();
     internal Button PreviewCleanupButton = new() { Content = "پیش\u200Cنمایش" };
     internal Button RunCleanupButton = new() { Content = "پاکسازی" };
@@ -182,9 +184,9 @@ public partial class MainWindow : Window
     internal Grid CleanupSummaryGrid = new();
     internal TextBlock CleanupStatusTextBlock = new();
 
-    internal TabItem RestoreTab = new();
+    internal TabItem RestoreTab = new() { Header = "بازیابی" };
     internal TabControl RestoreTabs = new();
-    internal ListView RunsListView = new();
+    internal ListView RunsListView = new() { MaxHeight = 320 };
     internal TextBox RestoreTargetTextBox = new();
     internal PasswordBox RestorePasswordBox = new();
     internal TextBlock RestoreRunStatusTextBlock = new();
@@ -195,7 +197,7 @@ public partial class MainWindow : Window
     internal TextBlock RestoreFilesStatusTextBlock = new() { TextWrapping = TextWrapping.Wrap };
     internal Button RestoreFilesButton = new() { Content = "بازیابی" };
 
-    internal TabItem LicenseTab = new();
+    internal TabItem LicenseTab = new() { Header = "لایسنس" };
     internal Border LicenseStateBorder = new();
     internal TextBlock LicenseStateTextBlock = new();
     internal Grid LicenseDetailsGrid = new();
@@ -218,13 +220,13 @@ public partial class MainWindow : Window
     internal TextBlock LicenseActivateStatusTextBlock = new() { TextWrapping = TextWrapping.Wrap };
     internal Button ActivateLicenseButton = new() { Content = "فعال\u200Cسازی" };
 
-    internal TabItem EncryptionTab = new();
+    internal TabItem EncryptionTab = new() { Header = "رمزنگاری" };
     internal CheckBox EncryptionEnabledCheckBox = new() { Content = "رمزنگاری" };
     internal PasswordBox EncryptionPasswordBox = new();
     internal PasswordBox EncryptionPasswordConfirmBox = new();
     internal TextBlock EncryptionStatusTextBlock = new();
 
-    internal TabItem AlertsTab = new();
+    internal TabItem AlertsTab = new() { Header = "هشدار" };
     internal Border AlertsTrialNotice = new();
     internal CheckBox AlertEnabledCheckBox = new() { Content = "هشدار" };
     internal TextBox AlertHoursTextBox = new();
@@ -232,18 +234,18 @@ public partial class MainWindow : Window
     internal CheckBox AlertTelegramCheckBox = new() { Content = "تلگرام" };
     internal TextBlock AlertsStatusTextBlock = new();
 
-    internal TabItem BaleTab = new();
+    internal TabItem BaleTab = new() { Header = "بله" };
     internal Border BaleTrialNotice = new();
     internal TextBox BaleChatIdTextBox = new();
     internal TextBlock BaleNotificationSaveStatusTextBlock = new();
 
-    internal TabItem TelegramTab = new();
+    internal TabItem TelegramTab = new() { Header = "تلگرام" };
     internal Border TelegramTrialNotice = new();
     internal TextBox ChatIdTextBox = new();
     internal Button SaveTelegramButton = new() { Content = "ذخیره" };
     internal Button TestTelegramButton = new() { Content = "تست" };
 
-    internal TabItem ProxyTab = new();
+    internal TabItem ProxyTab = new() { Header = "پروکسی" };
     internal Ellipse ProxyStatusLamp = new() { Width = 10, Height = 10 };
     internal TextBlock ProxyStatusTextBlock = new();
     internal CheckBox ProxyEnabledCheckBox = new() { Content = "پروکسی" };
@@ -262,6 +264,9 @@ public partial class MainWindow : Window
     private void InitializeComponent()
     {
         // Shell: navigation column, header, page navigation and the section tabs.
+        Title = "Backup AI";
+        MinWidth = 760;
+        MinHeight = 520;
         RootGrid.LayoutTransform = ZoomTransform;
         RootGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         RootGrid.ColumnDefinitions.Add(new ColumnDefinition());
@@ -322,6 +327,8 @@ public partial class MainWindow : Window
         JobIntervalHoursTextBox.TextChanged += JobScheduleField_Changed;
         JobCronTextBox.TextChanged += JobScheduleField_Changed;
         JobEmptyStateButton.Click += AddJobButton_Click;
+        AddItems(JobCompressionComboBox, ("Fastest", "فشرده‌سازی سریع"), ("Optimal", "فشرده‌سازی متعادل"), ("SmallestSize", "کم‌حجم‌ترین"), ("NoCompression", "بدون فشرده‌سازی"));
+        AddItems(JobScheduleModeComboBox, ("Daily", "روزانه"), ("Interval", "هر چند ساعت"), ("Cron", "Cron"));
 
         AddChildren(JobFilesPanel,
             JobSourcePathTextBox,
@@ -341,18 +348,22 @@ public partial class MainWindow : Window
 
         JobEditorTabs.Items.Add(new TabItem
         {
+            Header = "مبدأ",
             Content = Stack(Row(JobSourceFilesRadio, JobSourceSqlRadio), JobCompressionComboBox, JobFilesPanel, JobSqlPanel)
         });
         JobEditorTabs.Items.Add(new TabItem
         {
+            Header = "مقصد",
             Content = Stack(JobTelegramCheckBox, JobTelegramTrialNote, JobLocalCheckBox, JobLocalPanel, JobS3CheckBox, JobFtpCheckBox)
         });
         JobEditorTabs.Items.Add(new TabItem
         {
+            Header = "زمان\u200Cبندی",
             Content = Stack(JobScheduleEnabledCheckBox, JobScheduleModeComboBox, JobScheduleTimeTextBox, JobIntervalHoursTextBox, JobCronTextBox, JobSchedulePreviewTextBlock)
         });
         JobEditorTabs.Items.Add(new TabItem
         {
+            Header = "نگهداری",
             Content = Stack(JobRetentionEnabledCheckBox, JobKeepDailyTextBox, JobKeepWeeklyTextBox, JobKeepMonthlyTextBox)
         });
 
@@ -379,6 +390,7 @@ public partial class MainWindow : Window
         Place(jobsGrid, JobEditorPanel, 0, 1);
         Place(jobsGrid, JobEmptyStatePanel, 0, 1);
         JobsTab.Content = jobsGrid;
+        MainTabControl.Items.Add(JobsTab);
 
         // General
         AddTab(GeneralTab, Stack(
@@ -434,31 +446,49 @@ public partial class MainWindow : Window
 
         // Restore
         RunsListView.SelectionChanged += RunsListView_SelectionChanged;
+        RunsListView.View = new GridView
+        {
+            Columns =
+            {
+                new GridViewColumn { Header = "کار", DisplayMemberBinding = new Binding(nameof(RunRow.JobName)) },
+                new GridViewColumn { Header = "زمان", DisplayMemberBinding = new Binding(nameof(RunRow.StartedText)) },
+                new GridViewColumn { Header = "وضعیت", DisplayMemberBinding = new Binding(nameof(RunRow.StatusText)) },
+                new GridViewColumn { Header = "فایل", DisplayMemberBinding = new Binding("Run.FileName") }
+            }
+        };
+        // The browse buttons name their target box in Tag, and FindName looks it up in the
+        // window's name scope, which a window built in code has to be given.
+        NameScope.SetNameScope(this, new NameScope());
+        RegisterName(nameof(RestoreTargetTextBox), RestoreTargetTextBox);
+        RegisterName(nameof(RestoreFilesTargetTextBox), RestoreFilesTargetTextBox);
         RestoreRunButton.Click += RestoreRunButton_Click;
         RestoreFilesButton.Click += RestoreFilesButton_Click;
         RestoreTabs.Items.Add(new TabItem
         {
+            Header = "از سابقهٔ سرویس",
             Content = Stack(
                 CreateButton("بازخوانی", RefreshRunsButton_Click),
                 RunsListView,
-                Row(RestoreTargetTextBox, CreateButton("انتخاب پوشه", BrowseRestoreTargetButton_Click)),
+                Row(RestoreTargetTextBox, CreateButton("انتخاب پوشه", BrowseRestoreTargetButton_Click, nameof(RestoreTargetTextBox))),
                 RestorePasswordBox,
                 RestoreRunStatusTextBlock,
                 RestoreRunButton)
         });
         RestoreTabs.Items.Add(new TabItem
         {
+            Header = "از فایل\u200Cهای پشتیبان",
             Content = Stack(
                 Row(
                     CreateButton("انتخاب فایل", SelectRestoreFilesButton_Click),
                     CreateButton("انتخاب پوشه", SelectRestoreFolderButton_Click)),
                 RestoreInputTextBlock,
-                Row(RestoreFilesTargetTextBox, CreateButton("انتخاب پوشه", BrowseRestoreTargetButton_Click)),
+                Row(RestoreFilesTargetTextBox, CreateButton("انتخاب پوشه", BrowseRestoreTargetButton_Click, nameof(RestoreFilesTargetTextBox))),
                 RestoreFilesPasswordBox,
                 RestoreFilesStatusTextBlock,
                 RestoreFilesButton)
         });
         RestoreTab.Content = RestoreTabs;
+        MainTabControl.Items.Add(RestoreTab);
 
         // License
         LicenseStateBorder.Child = LicenseStateTextBlock;
@@ -468,6 +498,7 @@ public partial class MainWindow : Window
         SendLicenseRequestButton.Click += SendLicenseRequestButton_Click;
         RequestTrackingPanel.Children.Add(RequestTrackingTextBox);
         ActivateLicenseButton.Click += ActivateLicenseButton_Click;
+        AddItems(RequestPlanComboBox, ("basic", "پایه"), ("pro", "حرفه‌ای"), ("business", "سازمانی"));
         AddTab(LicenseTab, Stack(
             LicenseStateBorder,
             LicenseDetailsGrid,
@@ -529,6 +560,7 @@ public partial class MainWindow : Window
         ProxyPasswordBox.LostFocus += ProxyPasswordBox_LostFocus;
         SaveProxyButton.Click += SaveProxyButton_Click;
         TestProxyButton.Click += TestProxyButton_Click;
+        AddItems(ProxyTypeComboBox, (nameof(ProxyType.None), "بدون پروکسی"), (nameof(ProxyType.Http), "HTTP"), (nameof(ProxyType.Socks5), "SOCKS5"));
         AddTab(ProxyTab, Stack(
             Row(ProxyStatusLamp, ProxyStatusTextBlock),
             ProxyEnabledCheckBox,
@@ -561,13 +593,26 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Wires the handler exactly once per new button. Calling this twice with the same handler
-    /// gives two separate buttons, not a doubled subscription.
+    /// gives two separate buttons, not a doubled subscription. A handler shared by several buttons
+    /// tells them apart by tag.
     /// </summary>
-    private static Button CreateButton(string content, RoutedEventHandler handler)
+    private static Button CreateButton(string content, RoutedEventHandler handler, string? tag = null)
     {
-        var button = new Button { Content = content };
+        var button = new Button { Content = content, Tag = tag };
         button.Click += handler;
         return button;
+    }
+
+    /// <summary>
+    /// The stored value goes in each item's Tag (what SelectByTag and SelectedTag read), the
+    /// caption in its Content; the first item is the fallback where one is needed.
+    /// </summary>
+    private static void AddItems(ComboBox comboBox, params (string Tag, string Caption)[] items)
+    {
+        foreach (var (tag, caption) in items)
+        {
+            comboBox.Items.Add(new ComboBoxItem { Tag = tag, Content = caption });
+        }
     }
 
     /// <summary>

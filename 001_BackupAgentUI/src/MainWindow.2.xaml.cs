@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using BackupAgent.Core.Configuration;
 using BackupAgent.Core.Models;
 
 namespace BackupAgent.UI;
@@ -423,6 +422,40 @@ public partial class MainWindow : Window
                 {
                     RequestCompanyTextBox.Text = license.Customer;
                 }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Sends the request form with this machine's id to the vendor's service. The service checks the
+    /// fields and answers with a result that ShowRequestResult shows, including a cooldown, so the
+    /// button comes back only when no cooldown has started.
+    /// </summary>
+    private async void SendLicenseRequestButton_Click(object sender, RoutedEventArgs e)
+    {
+        ClearRequestFieldErrors();
+        SendLicenseRequestButton.IsEnabled = false;
+        ShowRequestStatus("در حال ارسال درخواست...", false);
+        try
+        {
+            var result = await _licenseRequestClient.SendAsync(
+                RequestNameTextBox.Text.Trim(),
+                RequestPhoneTextBox.Text.Trim(),
+                RequestCompanyTextBox.Text.Trim(),
+                SelectedTag(RequestPlanComboBox),
+                RequestMessageTextBox.Text.Trim(),
+                MachineIdTextBox.Text);
+            ShowRequestResult(result);
+        }
+        catch (Exception ex)
+        {
+            ShowRequestStatus("✗ درخواست ارسال نشد: " + ex.Message, true);
+        }
+        finally
+        {
+            if (_requestCooldownUntil <= DateTime.Now)
+            {
+                SendLicenseRequestButton.IsEnabled = true;
             }
         }
     }

@@ -2,7 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using BackupAgent.Core.Models;
-using BackupAgent.Core.Ftp;
 using BackupAgent.Core.Licensing;
 using BackupAgent.Services;
 using Microsoft.Win32;

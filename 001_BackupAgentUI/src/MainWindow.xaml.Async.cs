@@ -1,7 +1,5 @@
 using Microsoft.Win32;
 using BackupAgent.Core.Models;
-using BackupAgent.Core.Encryption;
-using BackupAgent.Core.Ftp;
 using BackupAgent.Services;
 using BackupAgent.Core.Licensing;
 using System.Windows;

@@ -38,7 +38,7 @@ public partial class MainWindow : Window
     private readonly DispatcherTimer _statusTimer;
     private readonly DispatcherTimer _proxyProbeTimer;
     private readonly DispatcherTimer _proxyDebounceTimer;
-    private string _restoreInputFolder = string.Empty;
+    private string? _restoreInputFolder;
     private bool _runsLoadedOnce;
 	private bool _encryptionMaskDisplayed;
     private AppSettingsDocument _settings = new();
@@ -109,6 +109,29 @@ public partial class MainWindow : Window
 
         CleanupSummaryTextBlock.Visibility = Visibility.Collapsed;
         grid.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>
+    /// Appends exactly one row, so the notes that ShowCleanupTable adds after the rows land below
+    /// them. The header row is smaller; the total row gets space above it.
+    /// </summary>
+    private static void AddCleanupRow(Grid grid, string[] cells, Brush foreground, FontWeight weight, bool isHeader, bool isTotal)
+    {
+        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        for (var column = 0; column < cells.Length; column++)
+        {
+            var cell = new TextBlock
+            {
+                Text = cells[column],
+                Foreground = foreground,
+                FontWeight = weight,
+                FontSize = isHeader ? 12 : 13,
+                Margin = new Thickness(0, isTotal ? 6 : 2, 8, 2)
+            };
+            Grid.SetRow(cell, grid.RowDefinitions.Count - 1);
+            Grid.SetColumn(cell, column);
+            grid.Children.Add(cell);
+        }
     }
 
     /// <summary>
