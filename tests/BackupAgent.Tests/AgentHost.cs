@@ -18,13 +18,15 @@ public sealed class AgentHost : IDisposable
     private readonly StringBuilder _output = new();
 
     public string Root { get; }
-    public string DataDirectory => Path.Combine(Root, "data");
+    public string DataDirectory { get; }
     public int Port { get; }
     public HttpClient Client { get; }
 
-    private AgentHost(object? settings, IDictionary<string, string>? environment)
+    private AgentHost(object? settings, IDictionary<string, string>? environment, string? dataDirectory)
     {
         Root = Path.Combine(Path.GetTempPath(), "bai-tests", Guid.NewGuid().ToString("N"));
+        DataDirectory = dataDirectory ?? Path.Combine(Root, "data");
+        Directory.CreateDirectory(Root);
         Directory.CreateDirectory(DataDirectory);
         if (settings is not null) WriteSettings(settings);
         Port = FreePort();
@@ -45,9 +47,10 @@ public sealed class AgentHost : IDisposable
         Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}"), Timeout = TimeSpan.FromSeconds(60) };
     }
 
-    public static async Task<AgentHost> StartAsync(object? settings = null, IDictionary<string, string>? environment = null)
+    /// <param name="dataDirectory">Another data directory than the one under Root, e.g. the test process's own.</param>
+    public static async Task<AgentHost> StartAsync(object? settings = null, IDictionary<string, string>? environment = null, string? dataDirectory = null)
     {
-        var host = new AgentHost(settings, environment);
+        var host = new AgentHost(settings, environment, dataDirectory);
         for (var attempt = 0; attempt < 150; attempt++)
         {
             try
