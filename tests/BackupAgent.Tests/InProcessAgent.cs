@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using BackupAgent.Data;
 using BackupAgent.Scheduling;
 using BackupAgent.Services;
@@ -13,7 +12,8 @@ namespace BackupAgent.Tests;
 /// The agent's singletons built in this process as Program joins them, but with the settings read
 /// by a RuntimeSettingsProvider that has no LicenseService, which the code allows and which lets
 /// the bots run: the jobs behind the licence check are tested through this. Each instance has its
-/// own settings file and database; all share the process's data directory and one Bot API stand-in.
+/// own settings file and database; all share the process's data directory (TestProcessDataDirectory)
+/// and one Bot API stand-in.
 /// </summary>
 public sealed class InProcessAgent : IDisposable
 {
@@ -38,18 +38,6 @@ public sealed class InProcessAgent : IDisposable
         Coordinator = new BackupCoordinator(Settings, Logger, RuntimeState, Database,
             new BackupCleanupService(Settings, Database, Logger), Lifetime, License);
         Restore = new RestoreService(Database, Settings, Logger, Lifetime);
-    }
-
-    /// <summary>
-    /// AgentPaths and the secret protector read BACKUPAI_DATA_DIR once, so the test process gets a
-    /// data directory of its own before anything reads it; started agents are given their own.
-    /// </summary>
-    [ModuleInitializer]
-    internal static void UseOwnDataDirectory()
-    {
-        var directory = Directory.CreateTempSubdirectory("bai-testprocess-").FullName;
-        Environment.SetEnvironmentVariable("BACKUPAI_DATA_DIR", directory);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(directory, true); } catch (IOException) { } };
     }
 
     /// <summary>
