@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using BackupAgent.Core.Interfaces;
 using BackupAgent.Core.Models;
+using BackupAgent.Services.Security;
 
 namespace BackupAgent.Services.Destinations;
 
@@ -27,7 +28,7 @@ public sealed class TelegramBackupDestination
     {
         var result = new BackupDestinationResult { DestinationName = DestinationName, StartedAt = DateTime.Now, Encrypted = encrypted };
         // Parts are cut into a folder of their own, because the uploaded file may be the source
-        // file itself, read in place.
+        // file itself, read in place (and so opened the way sources are, while others write it).
         var partFolder = Path.Combine(Path.GetTempPath(), "BackupAI", "telegram-" + Guid.NewGuid().ToString("N"));
         try
         {
@@ -40,7 +41,7 @@ public sealed class TelegramBackupDestination
             var manifest = new TelegramBackupManifest { FileName = fileName, SizeBytes = length, Sha256 = result.ArchiveSha256 };
             var parts = new List<TelegramPartResult>();
             Directory.CreateDirectory(partFolder);
-            await using (var input = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous))
+            await using (var input = BackupEncryption.OpenSourceForRead(filePath))
             {
                 for (var number = 1; number <= count; number++)
                 {
@@ -135,7 +136,7 @@ public sealed class TelegramBackupDestination
 
     private static async Task<string> HashFileAsync(string path, CancellationToken cancellationToken)
     {
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
+        await using var stream = BackupEncryption.OpenSourceForRead(path);
         return Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken));
     }
 }
