@@ -75,6 +75,19 @@ public sealed class AgentHost : IDisposable
     /// <summary>A folder under the test's root, created empty.</summary>
     public string Folder(string name) => Directory.CreateDirectory(Path.Combine(Root, name)).FullName;
 
+    /// <summary>A source folder of a.txt, sub/b.txt and skip.tmp, the one an exclude pattern of *.tmp leaves out.</summary>
+    public string MakeSource()
+    {
+        var source = Folder("source");
+        Directory.CreateDirectory(Path.Combine(source, "sub"));
+        File.WriteAllText(Path.Combine(source, "a.txt"), "alpha");
+        File.WriteAllText(Path.Combine(source, "sub", "b.txt"), "beta");
+        File.WriteAllText(Path.Combine(source, "skip.tmp"), "temporary");
+        return source;
+    }
+
+    public static JsonElement RunOf(JsonElement[] runs, string jobId) => runs.First(run => run.GetProperty("jobId").GetString() == jobId);
+
     public void WriteSettings(object settings) =>
         File.WriteAllText(Path.Combine(DataDirectory, "appsettings.json"), JsonSerializer.Serialize(settings));
 

@@ -14,18 +14,6 @@ public class AgentTests
         Id = id, Name = id, SourcePath = source, ExcludePatterns = exclude, SendToTelegram = false, SendToLocal = true, LocalPath = local
     };
 
-    private static string MakeSource(AgentHost agent)
-    {
-        var source = agent.Folder("source");
-        Directory.CreateDirectory(Path.Combine(source, "sub"));
-        File.WriteAllText(Path.Combine(source, "a.txt"), "alpha");
-        File.WriteAllText(Path.Combine(source, "sub", "b.txt"), "beta");
-        File.WriteAllText(Path.Combine(source, "skip.tmp"), "temporary");
-        return source;
-    }
-
-    private static JsonElement RunOf(JsonElement[] runs, string jobId) => runs.First(run => run.GetProperty("jobId").GetString() == jobId);
-
     [Fact]
     public async Task Start_AnswersRootAndRefusesApiWithoutKey()
     {
@@ -65,7 +53,7 @@ public class AgentTests
     public async Task Backup_FolderFileAndFailures_ToLocal_SecondRunReusesCopies()
     {
         using var agent = await AgentHost.StartAsync();
-        var source = MakeSource(agent);
+        var source = agent.MakeSource();
         var local = agent.Folder("local");
         agent.WriteSettings(new
         {
@@ -79,11 +67,11 @@ public class AgentTests
         });
 
         var runs = await agent.BackupAsync();
-        Assert.Equal(2, RunOf(runs, "folder").GetProperty("localArtifacts").GetInt32());
-        Assert.Equal("Success", RunOf(runs, "file").GetProperty("status").GetString());
-        Assert.Equal("Failed", RunOf(runs, "missing").GetProperty("status").GetString());
-        Assert.Contains("not found", RunOf(runs, "missing").GetProperty("error").GetString());
-        Assert.Equal("Backup path is not configured.", RunOf(runs, "empty").GetProperty("error").GetString());
+        Assert.Equal(2, AgentHost.RunOf(runs, "folder").GetProperty("localArtifacts").GetInt32());
+        Assert.Equal("Success", AgentHost.RunOf(runs, "file").GetProperty("status").GetString());
+        Assert.Equal("Failed", AgentHost.RunOf(runs, "missing").GetProperty("status").GetString());
+        Assert.Contains("not found", AgentHost.RunOf(runs, "missing").GetProperty("error").GetString());
+        Assert.Equal("Backup path is not configured.", AgentHost.RunOf(runs, "empty").GetProperty("error").GetString());
         var stored = Directory.GetFiles(local, "*", SearchOption.AllDirectories);
         Assert.Equal(3, stored.Length);
         Assert.DoesNotContain(stored, path => path.Contains("skip"));
@@ -91,7 +79,7 @@ public class AgentTests
 
         runs = await agent.BackupAsync("folder");
         await agent.BackupAsync("2");
-        Assert.Equal(2, RunOf(runs, "folder").GetProperty("localArtifacts").GetInt32());
+        Assert.Equal(2, AgentHost.RunOf(runs, "folder").GetProperty("localArtifacts").GetInt32());
         Assert.Equal(3, Directory.GetFiles(local, "*", SearchOption.AllDirectories).Length);
     }
 
@@ -99,7 +87,7 @@ public class AgentTests
     public async Task Restore_EncryptedRun_GivesBackFiles_AndRefusesNonEmptyTarget()
     {
         using var agent = await AgentHost.StartAsync();
-        var source = MakeSource(agent);
+        var source = agent.MakeSource();
         var local = agent.Folder("local");
         agent.WriteSettings(new
         {
@@ -111,17 +99,17 @@ public class AgentTests
         Assert.All(Directory.GetFiles(local, "*", SearchOption.AllDirectories), path => Assert.EndsWith(".enc", path));
 
         var target = Path.Combine(agent.Root, "restored");
-        var operation = await agent.RestoreAsync(RunOf(runs, "folder").GetProperty("id").GetString()!, target);
+        var operation = await agent.RestoreAsync(AgentHost.RunOf(runs, "folder").GetProperty("id").GetString()!, target);
         Assert.Equal("Success", operation.GetProperty("status").GetString());
         Assert.Equal("alpha", File.ReadAllText(Path.Combine(target, "a.txt")));
         Assert.Equal("beta", File.ReadAllText(Path.Combine(target, "sub", "b.txt")));
         Assert.False(File.Exists(Path.Combine(target, "skip.tmp")));
 
         var single = Path.Combine(agent.Root, "single");
-        Assert.Equal("Success", (await agent.RestoreAsync(RunOf(runs, "file").GetProperty("id").GetString()!, single)).GetProperty("status").GetString());
+        Assert.Equal("Success", (await agent.RestoreAsync(AgentHost.RunOf(runs, "file").GetProperty("id").GetString()!, single)).GetProperty("status").GetString());
         Assert.Equal("alpha", File.ReadAllText(Path.Combine(single, "a.txt")));
 
-        var (status, body) = await agent.PostJsonAsync("/api/restore", new { runId = RunOf(runs, "folder").GetProperty("id").GetString(), targetDirectory = target });
+        var (status, body) = await agent.PostJsonAsync("/api/restore", new { runId = AgentHost.RunOf(runs, "folder").GetProperty("id").GetString(), targetDirectory = target });
         Assert.Equal(HttpStatusCode.BadRequest, status);
         Assert.Contains("empty", body.GetProperty("message").GetString());
     }
@@ -130,7 +118,7 @@ public class AgentTests
     public async Task Cleanup_DeletesExpiredCopies_KeepsNewest_AndJobRetentionPrunes()
     {
         using var agent = await AgentHost.StartAsync();
-        var source = MakeSource(agent);
+        var source = agent.MakeSource();
         var file = Path.Combine(source, "a.txt");
         var local = agent.Folder("local");
         agent.WriteSettings(new { Backup = new { LocalPath = local }, Jobs = new[] { Job("file", file, Path.Combine(local, "file")) } });

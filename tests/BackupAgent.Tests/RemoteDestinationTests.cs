@@ -32,32 +32,20 @@ public class RemoteDestinationTests
         AccessKeyIdEncrypted = agent.Protect("test-key"), SecretAccessKeyEncrypted = agent.Protect("test-secret")
     };
 
-    private static string MakeSource(AgentHost agent)
-    {
-        var source = agent.Folder("source");
-        Directory.CreateDirectory(Path.Combine(source, "sub"));
-        File.WriteAllText(Path.Combine(source, "a.txt"), "alpha");
-        File.WriteAllText(Path.Combine(source, "sub", "b.txt"), "beta");
-        File.WriteAllText(Path.Combine(source, "skip.tmp"), "temporary");
-        return source;
-    }
-
-    private static JsonElement RunOf(JsonElement[] runs, string jobId) => runs.First(run => run.GetProperty("jobId").GetString() == jobId);
-
     private static string[] FilesUnder(string folder) => Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Order().ToArray();
 
     [Fact]
     public async Task Ftp_FolderPerFileAndSingleFileArchive_SecondRunReusesCopiesThatStillExist()
     {
         using var agent = await AgentHost.StartAsync();
-        var source = MakeSource(agent);
+        var source = agent.MakeSource();
         var home = agent.Folder("ftp-home");
         using var ftp = await TestServers.StartFtpAsync(home, FtpUser, FtpPassword);
         agent.WriteSettings(new { Ftp = Ftp(agent, ftp), Jobs = new[] { Job("folder", source, ftp: true), Job("file", Path.Combine(source, "a.txt"), ftp: true) } });
 
         var runs = await agent.BackupAsync();
         Assert.All(runs, run => Assert.Equal("Success", run.GetProperty("status").GetString()));
-        Assert.Equal(2, RunOf(runs, "folder").GetProperty("ftpArtifacts").GetInt32());
+        Assert.Equal(2, AgentHost.RunOf(runs, "folder").GetProperty("ftpArtifacts").GetInt32());
         var folderCopies = FilesUnder(Path.Combine(home, "backups", "folder"));
         Assert.Equal(2, folderCopies.Length);
         Assert.Contains(folderCopies, path => path.Contains("/sub/b.txt-"));
@@ -68,7 +56,7 @@ public class RemoteDestinationTests
         File.Delete(archive);
         runs = await agent.BackupAsync();
         Assert.All(runs.Take(2), run => Assert.Equal("Success", run.GetProperty("status").GetString()));
-        Assert.Equal(2, RunOf(runs, "folder").GetProperty("ftpArtifacts").GetInt32());
+        Assert.Equal(2, AgentHost.RunOf(runs, "folder").GetProperty("ftpArtifacts").GetInt32());
         Assert.Equal(folderCopies, FilesUnder(Path.Combine(home, "backups", "folder")));
         Assert.NotEqual(archive, Assert.Single(FilesUnder(Path.Combine(home, "backups", "file"))));
     }
@@ -77,7 +65,7 @@ public class RemoteDestinationTests
     public async Task S3_FolderAndFile_SecondRunReusesExistingObjects_AndHttpEndpointIsRefused()
     {
         using var agent = await AgentHost.StartAsync();
-        var source = MakeSource(agent);
+        var source = agent.MakeSource();
         using var s3 = await TestServers.StartS3Async(Bucket);
         var jobs = new[] { Job("folder", source, s3: true), Job("file", Path.Combine(source, "a.txt"), s3: true) };
         agent.WriteSettings(new { S3 = S3(agent, s3), Jobs = jobs });
@@ -93,7 +81,7 @@ public class RemoteDestinationTests
         using (var client = s3.S3Client()) await client.DeleteObjectAsync(Bucket, archiveKey);
         runs = await agent.BackupAsync();
         Assert.All(runs.Take(2), run => Assert.Equal("Success", run.GetProperty("status").GetString()));
-        Assert.Equal(2, RunOf(runs, "folder").GetProperty("s3Artifacts").GetInt32());
+        Assert.Equal(2, AgentHost.RunOf(runs, "folder").GetProperty("s3Artifacts").GetInt32());
         var again = await s3.KeysAsync(Bucket);
         Assert.Equal(keys.Where(key => key != archiveKey), again.Where(key => key.StartsWith("nightly/folder/")));
         Assert.NotEqual(archiveKey, Assert.Single(again, key => key.StartsWith("nightly/file/")));
@@ -107,7 +95,7 @@ public class RemoteDestinationTests
     public async Task Restore_RunsWhoseOnlyCopiesAreOnFtpOrS3_ComeBackDecrypted()
     {
         using var agent = await AgentHost.StartAsync();
-        var source = MakeSource(agent);
+        var source = agent.MakeSource();
         var file = Path.Combine(source, "a.txt");
         var local = agent.Folder("local");
         var home = agent.Folder("ftp-home");
@@ -177,7 +165,7 @@ public class RemoteDestinationTests
     public async Task Cleanup_DeletesExpiredFtpFilesAndS3Objects_LeavesObjectsOutsideThePrefix()
     {
         using var agent = await AgentHost.StartAsync();
-        var file = Path.Combine(MakeSource(agent), "a.txt");
+        var file = Path.Combine(agent.MakeSource(), "a.txt");
         var home = agent.Folder("ftp-home");
         using var ftp = await TestServers.StartFtpAsync(home, FtpUser, FtpPassword);
         using var s3 = await TestServers.StartS3Async(Bucket);
@@ -220,7 +208,7 @@ public class RemoteDestinationTests
     public async Task RemoteFailures_RefusedLoginAndMissingBucket_LeaveAPartialRunNamingEach()
     {
         using var agent = await AgentHost.StartAsync();
-        var file = Path.Combine(MakeSource(agent), "a.txt");
+        var file = Path.Combine(agent.MakeSource(), "a.txt");
         using var ftp = await TestServers.StartFtpAsync(agent.Folder("ftp-home"), FtpUser, "another-password");
         using var s3 = await TestServers.StartS3Async("other-bucket");
         agent.WriteSettings(new
