@@ -16,7 +16,7 @@ namespace BackupAgent.Tests;
 public sealed class TestServers : IDisposable
 {
     public const string CertificateFolder = "/usr/local/share/backupai-test";
-    private const string MotoServer = "moto_server";
+    private const string MotoServer = "/root/.pyenv/shims/moto_server";
 
     // A user with full rights on the folder the test made, over the TLS handler.
     private const string FtpScript = """
@@ -65,7 +65,7 @@ public sealed class TestServers : IDisposable
     public static async Task<TestServers> StartS3Async(string bucket)
     {
         var port = AgentHost.FreePort();
-        var server = await ReadyAsync(new TestServers(MotoServer, new[]
+        var server = await ReadyAsync(new TestServers(File.Exists(MotoServer) ? MotoServer : "moto_server", new[]
         {
             "-H", "127.0.0.1", "-p", port.ToString(),
             "-c", Path.Combine(CertificateFolder, "cert.pem"), "-k", Path.Combine(CertificateFolder, "key.pem")
