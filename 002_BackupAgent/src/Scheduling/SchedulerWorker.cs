@@ -49,6 +49,10 @@ public sealed class SchedulerWorker : BackgroundService
                 _logger.Info($"Run on startup: {queued} job(s) queued.");
             }
         }
+        catch (FileNotFoundException)
+        {
+            // No settings saved yet: nothing is scheduled.
+        }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.Error("Jobs could not be queued on startup.", ex);
@@ -59,20 +63,17 @@ public sealed class SchedulerWorker : BackgroundService
             try
             {
                 QueueDueJobs(DateTime.UtcNow);
-            }
-            catch (Exception ex) when (ex is not OperationCanceledException)
-            {
-                // A missing or broken settings file is retried on the next tick.
-                _logger.Error("The scheduler could not check the jobs.", ex);
-            }
-
-            try
-            {
                 await _alertNotifier.CheckAsync(stoppingToken);
             }
+            catch (FileNotFoundException)
+            {
+                // Until the window saves the settings there is nothing to schedule; checked again
+                // on the next tick, without filling the log.
+            }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                _logger.Error("Missed-backup alerts could not be checked.", ex);
+                // A broken settings file is retried on the next tick.
+                _logger.Error("The scheduler could not check the jobs.", ex);
             }
 
             await Task.Delay(Tick, stoppingToken);

@@ -60,6 +60,11 @@ public abstract class BotCommandWorker : BackgroundService
             {
                 return;
             }
+            catch (FileNotFoundException)
+            {
+                // No settings saved yet, so no bot is configured.
+                await Task.Delay(IdleDelay, stoppingToken);
+            }
             catch (Exception ex)
             {
                 _logger.Warning($"{Platform} bot: {ex.GetType().Name}: {ex.Message}");
