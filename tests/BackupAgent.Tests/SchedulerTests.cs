@@ -77,11 +77,11 @@ public class SchedulerTests
     }
 
     [Fact]
-    public async Task RunOnStartup_QueuesScheduledJobsOnly()
+    public async Task RunOnStartup_QueuesEveryEnabledJob()
     {
         var root = Path.Combine(Path.GetTempPath(), "bai-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(root);
-        File.WriteAllText(Path.Combine(root, "a.txt"), "alpha");
+        var source = Directory.CreateDirectory(Path.Combine(root, "source")).FullName;
+        File.WriteAllText(Path.Combine(source, "a.txt"), "alpha");
         try
         {
             using var agent = await AgentHost.StartAsync(new
@@ -89,15 +89,16 @@ public class SchedulerTests
                 Schedule = new { RunImmediatelyOnStartup = true },
                 Jobs = new[]
                 {
-                    Job("on", root, Path.Combine(root, "on")),
-                    Job("disabled", root, Path.Combine(root, "disabled"), enabled: false),
-                    Job("manual", root, Path.Combine(root, "manual"), scheduled: false)
+                    Job("on", source, Path.Combine(root, "on")),
+                    Job("disabled", source, Path.Combine(root, "disabled"), enabled: false),
+                    Job("manual", source, Path.Combine(root, "manual"), scheduled: false)
                 }
             });
             Assert.Equal("Success", (await WaitForRunAsync(agent, "on", "Startup")).GetProperty("status").GetString());
+            Assert.Equal("Success", (await WaitForRunAsync(agent, "manual", "Startup")).GetProperty("status").GetString());
             await agent.WaitIdleAsync();
-            Assert.Single((await agent.GetJsonAsync("/api/runs")).EnumerateArray());
-            Assert.False(Directory.Exists(Path.Combine(root, "disabled")) || Directory.Exists(Path.Combine(root, "manual")));
+            Assert.Equal(2, (await agent.GetJsonAsync("/api/runs")).GetArrayLength());
+            Assert.False(Directory.Exists(Path.Combine(root, "disabled")));
         }
         finally
         {

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Hosting;
 namespace BackupAgent.Scheduling;
 
 /// <summary>
-/// Hosted scheduler. Marks the service Running, queues every scheduled job once at start when
+/// Hosted scheduler. Marks the service Running, queues every enabled job once at start when
 /// Schedule.RunImmediatelyOnStartup is set, and then on every tick keeps each scheduled job's
 /// next due time (local-time schedules, stored in UTC), queues the job with trigger "Scheduled"
 /// when it is due and "Retry" when its retry time has passed, reports the earliest next run and
@@ -41,11 +41,9 @@ public sealed class SchedulerWorker : BackgroundService
         _runtimeState.SetStatus("Running");
         try
         {
-            var document = _settingsProvider.LoadDocument();
-            if (document.Schedule.RunImmediatelyOnStartup)
+            if (_settingsProvider.LoadDocument().Schedule.RunImmediatelyOnStartup)
             {
-                // Only scheduled jobs: a job whose schedule is off runs when asked, never by itself.
-                var queued = ScheduledJobs(document).Count(job => _coordinator.TryQueue(job.Id, "Startup"));
+                var queued = _coordinator.QueueAll("Startup");
                 _logger.Info($"Run on startup: {queued} job(s) queued.");
             }
         }
