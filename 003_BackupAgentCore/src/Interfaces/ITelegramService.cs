@@ -8,5 +8,4 @@ namespace BackupAgent.Core.Interfaces;
 public interface ITelegramService
 {
     Task<TelegramSendResult> SendDocumentAsync(string chatId, string filePath, string fileName, string? caption, CancellationToken cancellationToken);
-    Task<TelegramSendResult> SendMessageAsync(string chatId, string text, CancellationToken cancellationToken);
 }

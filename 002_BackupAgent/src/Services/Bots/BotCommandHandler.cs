@@ -99,12 +99,6 @@ public sealed class BotCommandHandler
 
     private static string Report(BackupJob result)
     {
-        var status = result.Status switch
-        {
-            BackupJobStatus.Success => "✅ موفق",
-            BackupJobStatus.PartialSuccess => "⚠️ نیمه‌موفق",
-            _ => "❌ ناموفق"
-        };
-        return $"پشتیبان «{result.JobName}»: {status}" + (string.IsNullOrWhiteSpace(result.ErrorMessage) ? string.Empty : "\n" + result.ErrorMessage);
+        return $"پشتیبان «{result.JobName}»: {BaleNotificationService.StatusLabel(result.Status)}" + (string.IsNullOrWhiteSpace(result.ErrorMessage) ? string.Empty : "\n" + result.ErrorMessage);
     }
 }

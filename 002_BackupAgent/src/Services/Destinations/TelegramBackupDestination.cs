@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text.Json;
 using BackupAgent.Core.Interfaces;
 using BackupAgent.Core.Models;
@@ -35,10 +34,10 @@ public sealed class TelegramBackupDestination
             var partSize = (long)settings.MaxPartSizeMB * 1024 * 1024;
             var length = new FileInfo(filePath).Length;
             result.ArtifactSizeBytes = length;
-            result.ArchiveSha256 = await HashFileAsync(filePath, cancellationToken);
+            result.ArchiveSha256 = await BackupService.ComputeFileFingerprintAsync(filePath, cancellationToken);
             // An empty file still gives one (empty) part, so every backup has at least one.
             var count = (int)Math.Max(1, (length + partSize - 1) / partSize);
-            var manifest = new TelegramBackupManifest { FileName = fileName, SizeBytes = length, Sha256 = result.ArchiveSha256 };
+            var manifest = new TelegramBackupManifest { Sha256 = result.ArchiveSha256 };
             var parts = new List<TelegramPartResult>();
             Directory.CreateDirectory(partFolder);
             await using (var input = BackupEncryption.OpenSourceForRead(filePath))
@@ -54,13 +53,13 @@ public sealed class TelegramBackupDestination
                         PartNumber = number,
                         FileName = partName,
                         SizeBytes = new FileInfo(partPath).Length,
-                        Sha256 = await HashFileAsync(partPath, cancellationToken)
+                        Sha256 = await BackupService.ComputeFileFingerprintAsync(partPath, cancellationToken)
                     };
                     var sent = await SendWithRetriesAsync(partPath, partName, $"پشتیبان «{settings.JobName}» — بخش {number} از {count}", settings, result, cancellationToken);
                     part.MessageId = sent.MessageId;
                     part.FileId = sent.FileId;
                     parts.Add(part);
-                    manifest.Parts.Add(new TelegramBackupManifestPart { Number = number, FileName = partName, SizeBytes = part.SizeBytes, Sha256 = part.Sha256 });
+                    manifest.Parts.Add(new TelegramBackupManifestPart { Number = number, Sha256 = part.Sha256 });
                     File.Delete(partPath);
                 }
             }
@@ -132,11 +131,5 @@ public sealed class TelegramBackupDestination
             await output.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
             left -= read;
         }
-    }
-
-    private static async Task<string> HashFileAsync(string path, CancellationToken cancellationToken)
-    {
-        await using var stream = BackupEncryption.OpenSourceForRead(path);
-        return Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken));
     }
 }

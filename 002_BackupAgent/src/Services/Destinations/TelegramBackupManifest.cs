@@ -10,8 +10,6 @@ public sealed class TelegramBackupManifest
 {
     public static JsonSerializerOptions JsonOptions { get; } = new(JsonSerializerDefaults.Web) { WriteIndented = true };
 
-    public string FileName { get; set; } = string.Empty;
-    public long SizeBytes { get; set; }
     public string Sha256 { get; set; } = string.Empty;
     public List<TelegramBackupManifestPart> Parts { get; set; } = new();
 }
@@ -19,7 +17,5 @@ public sealed class TelegramBackupManifest
 public sealed class TelegramBackupManifestPart
 {
     public int Number { get; set; }
-    public string FileName { get; set; } = string.Empty;
-    public long SizeBytes { get; set; }
     public string Sha256 { get; set; } = string.Empty;
 }
