@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using BackupAgent.Stubs;
+using Microsoft.Data.Sqlite;
 
 namespace BackupAgent.Tests;
 
@@ -149,6 +150,17 @@ public sealed class AgentHost : IDisposable
         try { if (!_process.HasExited) { _process.Kill(true); _process.WaitForExit(10000); } } catch (InvalidOperationException) { }
         _process.Dispose();
         try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+
+    /// <summary>Makes a run (or, without an id, every run) look the given number of days old.</summary>
+    internal static void AgeRuns(string databaseFile, int days, string? runId = null)
+    {
+        using var connection = new SqliteConnection($"Data Source={databaseFile}");
+        connection.Open();
+        using var command = new SqliteCommand("UPDATE runs SET started_utc = @at WHERE @id IS NULL OR id = @id", connection);
+        command.Parameters.AddWithValue("@at", DateTime.UtcNow.AddDays(-days).ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'"));
+        command.Parameters.AddWithValue("@id", (object?)runId ?? DBNull.Value);
+        command.ExecuteNonQuery();
     }
 
     internal static int FreePort()

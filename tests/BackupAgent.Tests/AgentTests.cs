@@ -2,7 +2,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
 using BackupAgent.Core.Licensing;
-using Microsoft.Data.Sqlite;
 
 namespace BackupAgent.Tests;
 
@@ -128,17 +127,9 @@ public class AgentTests
         Assert.Equal(2, Directory.GetFiles(local, "*", SearchOption.AllDirectories).Length);
 
         // Both runs are made 40 days old: only the older one expires, the newest success stays.
-        using (var connection = new SqliteConnection($"Data Source={Path.Combine(agent.DataDirectory, "backup.db")}"))
-        {
-            connection.Open();
-            using var command = new SqliteCommand("UPDATE runs SET started_utc = @old", connection);
-            command.Parameters.AddWithValue("@old", DateTime.UtcNow.AddDays(-40).ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'"));
-            command.ExecuteNonQuery();
-            command.CommandText = "UPDATE runs SET started_utc = @newer WHERE id = @id";
-            command.Parameters.AddWithValue("@newer", DateTime.UtcNow.AddDays(-39).ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'"));
-            command.Parameters.AddWithValue("@id", runs[0].GetProperty("id").GetString());
-            command.ExecuteNonQuery();
-        }
+        var database = Path.Combine(agent.DataDirectory, "backup.db");
+        AgentHost.AgeRuns(database, 40);
+        AgentHost.AgeRuns(database, 39, runs[0].GetProperty("id").GetString());
 
         Assert.Equal(HttpStatusCode.BadRequest, (await agent.Client.GetAsync("/api/cleanup/preview?retentionDays=0")).StatusCode);
         var preview = await agent.GetJsonAsync("/api/cleanup/preview?retentionDays=30");

@@ -2,7 +2,6 @@ using System.Text.Json;
 using BackupAgent.Core.Models;
 using BackupAgent.Services.Destinations;
 using BackupAgent.Services.Security;
-using Microsoft.Data.Sqlite;
 
 namespace BackupAgent.Tests;
 
@@ -180,13 +179,7 @@ public class RemoteDestinationTests
         Assert.Equal(3, (await s3.KeysAsync(Bucket)).Count);
 
         // Every run is made 40 days old; each job's newest success stays.
-        using (var connection = new SqliteConnection($"Data Source={Path.Combine(agent.DataDirectory, "backup.db")}"))
-        {
-            connection.Open();
-            using var command = new SqliteCommand("UPDATE runs SET started_utc = @old", connection);
-            command.Parameters.AddWithValue("@old", DateTime.UtcNow.AddDays(-40).ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'"));
-            command.ExecuteNonQuery();
-        }
+        AgentHost.AgeRuns(Path.Combine(agent.DataDirectory, "backup.db"), 40);
 
         var preview = await agent.GetJsonAsync("/api/cleanup/preview?retentionDays=30");
         Assert.Equal(2, preview.GetProperty("s3ObjectCount").GetInt32());

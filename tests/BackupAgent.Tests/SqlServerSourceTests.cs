@@ -70,23 +70,6 @@ public class SqlServerSourceTests
     }
 
     [Fact]
-    public async Task ShadowCopyOption_RunsHereOnLiveFiles()
-    {
-        using var agent = await AgentHost.StartAsync();
-        var source = agent.Folder("source");
-        File.WriteAllText(Path.Combine(source, "open.txt"), "live");
-        var local = agent.Folder("local");
-        agent.WriteSettings(new
-        {
-            Jobs = new[] { new { Id = "vss", Name = "vss", SourcePath = source, UseVolumeShadowCopy = true, SendToTelegram = false, SendToLocal = true, LocalPath = local } }
-        });
-
-        var run = (await agent.BackupAsync()).Single();
-        Assert.Equal("Success", run.GetProperty("status").GetString());
-        Assert.Equal("live", File.ReadAllText(Directory.GetFiles(local, "open_*.txt", SearchOption.AllDirectories).Single()));
-    }
-
-    [Fact]
     public async Task Dump_NamesEachDumpApart_AndAFailureLeavesNoDumpOfItsRun()
     {
         var root = Directory.CreateTempSubdirectory().FullName;

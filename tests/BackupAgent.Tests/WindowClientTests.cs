@@ -1,11 +1,9 @@
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using BackupAgent.Core.Licensing;
 using BackupAgent.Core.Models;
 using BackupAgent.Stubs;
 using BackupAgent.UI;
-using Microsoft.Data.Sqlite;
 
 namespace BackupAgent.Tests;
 
@@ -90,13 +88,6 @@ public class WindowClientTests(WindowAgentFixture fixture) : IClassFixture<Windo
         return status!;
     }
 
-    private static int ClosedPort()
-    {
-        using var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-    }
-
     [Fact]
     public async Task Status_ShowsTrialLicenceAndJobs()
     {
@@ -173,21 +164,11 @@ public class WindowClientTests(WindowAgentFixture fixture) : IClassFixture<Windo
     public async Task CleanupPreviewAndRun_DeleteTheExpiredCopy()
     {
         var job = SaveJobs(null, "cleanup")[0];
-        await BackupAsync("cleanup");
+        var older = await BackupAsync("cleanup");
         File.WriteAllText(Path.Combine(job.SourcePath, "a.txt"), "alpha 2");
         var newest = await BackupAsync("cleanup");
-        using (var connection = new SqliteConnection($"Data Source={AgentPaths.DatabaseFile}"))
-        {
-            connection.Open();
-            using var command = new SqliteCommand("UPDATE runs SET started_utc = @at WHERE job_id = @job AND id <> @newest", connection);
-            command.Parameters.AddWithValue("@at", DateTime.UtcNow.AddDays(-41).ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'"));
-            command.Parameters.AddWithValue("@job", job.Id);
-            command.Parameters.AddWithValue("@newest", newest.Id);
-            command.ExecuteNonQuery();
-            command.CommandText = "UPDATE runs SET started_utc = @at WHERE id = @newest";
-            command.Parameters["@at"].Value = DateTime.UtcNow.AddDays(-40).ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'");
-            command.ExecuteNonQuery();
-        }
+        AgentHost.AgeRuns(AgentPaths.DatabaseFile, 41, older.Id);
+        AgentHost.AgeRuns(AgentPaths.DatabaseFile, 40, newest.Id);
 
         await Assert.ThrowsAsync<HttpRequestException>(() => _client.PreviewCleanupAsync(0));
         var preview = await _client.PreviewCleanupAsync(30);
@@ -219,7 +200,7 @@ public class WindowClientTests(WindowAgentFixture fixture) : IClassFixture<Windo
     {
         var result = await _client.TestFtpAsync(new
         {
-            Host = "127.0.0.1", Port = ClosedPort(), Username = "backup", Password = "secret", RemotePath = "/", EncryptionMode = "None", AcceptAnyCertificate = false
+            Host = "127.0.0.1", Port = AgentHost.FreePort(), Username = "backup", Password = "secret", RemotePath = "/", EncryptionMode = "None", AcceptAnyCertificate = false
         });
         Assert.False(result!.Ok);
         Assert.False(string.IsNullOrEmpty(result.Error));
@@ -228,7 +209,7 @@ public class WindowClientTests(WindowAgentFixture fixture) : IClassFixture<Windo
     [Fact]
     public async Task SqlDatabases_ReportsTheAgentsErrorWhenNothingListens()
     {
-        var result = await _client.GetSqlDatabasesAsync($"Server=127.0.0.1,{ClosedPort()};User Id=sa;Password=secret;Connect Timeout=3");
+        var result = await _client.GetSqlDatabasesAsync($"Server=127.0.0.1,{AgentHost.FreePort()};User Id=sa;Password=secret;Connect Timeout=3");
         Assert.False(result!.Ok);
         Assert.Empty(result.Databases);
         Assert.False(string.IsNullOrEmpty(result.Error));
