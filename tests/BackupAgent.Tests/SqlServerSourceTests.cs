@@ -6,7 +6,7 @@ using Microsoft.Data.SqlClient;
 
 namespace BackupAgent.Tests;
 
-/// <summary>SQL Server sources against the TDS stand-in, and the shadow-copy option off Windows.</summary>
+/// <summary>SQL Server sources against the TDS stand-in.</summary>
 public class SqlServerSourceTests
 {
     /// <summary>Two databases; "Sales" spans many TDS packets' worth of bytes.</summary>
