@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using BackupAgent.Core.Interfaces;
@@ -226,7 +227,7 @@ public sealed class FtpUploadSession : IAsyncDisposable
         _logger = logger;
         // Fixed once per session: every upload of this session goes into the same UTC timestamp
         // folder, e.g. root/2024/05/01/134500.
-        _batchFolder = FtpBackupDestination.CombineRemote(settings.FtpRemoteRoot, DateTime.UtcNow.ToString("yyyy/MM/dd/HHmmss"));
+        _batchFolder = FtpBackupDestination.CombineRemote(settings.FtpRemoteRoot, DateTime.UtcNow.ToString("yyyy/MM/dd/HHmmss", CultureInfo.InvariantCulture));
     }
 
     public async Task<bool> ExistsAsync(string remotePath, CancellationToken cancellationToken)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Amazon;
 using Amazon.Runtime;
 using Amazon.S3;
@@ -45,7 +46,7 @@ public sealed class S3BackupDestination : IBackupDestination
             var prefixItems = settings.S3KeyPrefix.Trim().Trim('/').Replace('\\', '/');
             // The timestamp uses UTC and the "yyyy/MM/dd/HHmmss" pattern, giving keys such as
             // "prefix/2024/05/01/134502/file.bak-<guid>".
-            var uploadSegment = DateTime.UtcNow.ToString("yyyy/MM/dd/HHmmss");
+            var uploadSegment = DateTime.UtcNow.ToString("yyyy/MM/dd/HHmmss", CultureInfo.InvariantCulture);
             // An explicit object name has both slash kinds replaced with underscores, so it always
             // stays one key segment; a source-relative path, when given, replaces it below.
             var objectName = string.IsNullOrWhiteSpace(objectNameOverride) ? Path.GetFileName(filePath) : objectNameOverride.Replace('\\', '_').Replace('/', '_');
