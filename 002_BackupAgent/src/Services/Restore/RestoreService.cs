@@ -132,8 +132,8 @@ public sealed class RestoreService
         s3Settings.FtpAcceptAnyCertificate = ftpSettings.FtpAcceptAnyCertificate;
 
         var artifacts = _database.GetRunArtifacts(run.Id);
-        var work = RestoreEngine.CreateWorkDirectory();
         Directory.CreateDirectory(targetDirectory);
+        var work = RestoreEngine.CreateWorkDirectory();
         try
         {
             // Per-file runs: restore each recorded file to its relative path.
