@@ -115,11 +115,11 @@ public static partial class RestoreEngine
             // Strip the "_<time>" suffix and keep only the newest copy of each file.
             var fingerprint = LocalTimestampPattern().Match(fileName);
             // Both branches pad to the same 40-character width so that CompareOrdinal ranks a name
-            // timestamp and a file-time fallback consistently; the zero-padded fixed format makes
-            // lexical order equal chronological order.
+            // timestamp and a file-time fallback consistently. Both are local time, as the names are
+            // written, and the zero-padded fixed format makes lexical order equal chronological order.
             var timestamp = fingerprint.Success
                 ? fingerprint.Value.TrimStart('_').PadRight(40, '0')
-                : File.GetLastWriteTimeUtc(file).ToString("yyyy-MM-dd_HH-mm-ss").PadRight(40, '0');
+                : File.GetLastWriteTime(file).ToString("yyyy-MM-dd_HH-mm-ss").PadRight(40, '0');
             if (fingerprint.Success)
                 fileName = fileName.Remove(fingerprint.Index, fingerprint.Length);
             // The key is the restored path with the timestamp removed, so
