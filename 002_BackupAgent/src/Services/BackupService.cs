@@ -307,9 +307,9 @@ public class BackupService : IBackupService
                 else
                 {
                     // For archive destinations, the lookup key is the empty relative path, which
-                    // stands for the whole source. A local hit is trusted without checking that
-                    // the stored file still exists, unlike S3 and FTP, which confirm their stored
-                    // copy before skipping.
+                    // stands for the whole source. A local hit is a stored file that still exists
+                    // (FindLocal checks the disk); S3 and FTP confirm their stored copy here
+                    // before skipping.
                     if (job.SourceFingerprint is not null && lookup.FindLocal(string.Empty, job.SourceFingerprint) is { } reusedLocal)
                     {
                         localResult = CreateSkippedResult("Local / Network", encrypt);
@@ -670,7 +670,7 @@ public class BackupService : IBackupService
                 var fingerprint = await GetFingerprintAsync(file, fingerprintCache, cancellationToken);
 
                 // A file found in history under the same relative path and content hash is reused,
-                // not copied again. No check is made that the stored copy still exists.
+                // not copied again; FindLocal returns only a stored copy that still exists.
                 if (lookup.FindLocal(file.RelativePath, fingerprint) is { } existingPath)
                 {
                     result.FilesSkipped++;
