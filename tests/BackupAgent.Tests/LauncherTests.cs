@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace BackupAgent.Tests;
 
-/// <summary>The launcher (004_part), run under Mono from its own Main, as a user starts it.</summary>
+/// <summary>The launcher (BackupAiLauncher), run under Mono from its own Main, as a user starts it.</summary>
 public class LauncherTests
 {
     [Fact]
