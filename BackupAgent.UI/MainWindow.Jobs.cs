@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using BackupAgent.Core.Models;
 using BackupAgent.Scheduling;
 using Microsoft.Win32;
-using ContextMenu = System.Windows.Controls.ContextMenu;
 
 namespace BackupAgent.UI;
 

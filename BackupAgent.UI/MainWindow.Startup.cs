@@ -5,7 +5,6 @@ using BackupAgent.Core.Models;
 using BackupAgent.Core.Licensing;
 using BackupAgent.Services;
 using Microsoft.Win32;
-
 using System.Windows.Threading;
 using System.Net.Http;
 using System.Text.Json;

@@ -3,12 +3,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Windows;
 using BackupAgent.Core.Models;
-using BCheckBox = System.Windows.Controls.CheckBox;
-using BClipboard = System.Windows.Clipboard;
-using BComboBox = System.Windows.Controls.ComboBox;
-using BComboBoxItem = System.Windows.Controls.ComboBoxItem;
-using BMessageBox = System.Windows.MessageBox;
-using BTextBox = System.Windows.Controls.TextBox;
 
 namespace BackupAgent.UI;
 
@@ -99,7 +93,7 @@ public partial class MainWindow : System.Windows.Window
         var byteCount = _lastCleanupPreview.LocalBytes + _lastCleanupPreview.S3Bytes;
         // The confirmation defaults to No, so pressing Enter or closing the dialog never deletes;
         // figures shown come from the stored preview, not from a fresh count.
-        if (BMessageBox.Show(
+        if (MessageBox.Show(
                 $"{PersianNumber(fileCount)} فایل قدیمی با حجم تقریبی {PersianSize(byteCount)} از مقصدها حذف شوند؟{Environment.NewLine}آخرین نسخهٔ ثبت‌شدهٔ هر مقصد حفظ می‌شود.",
                 "تأیید پاک‌سازی",
                 System.Windows.MessageBoxButton.YesNo,
