@@ -45,8 +45,8 @@ public partial class MainWindow
         if (host.StartsWith("ftp://", StringComparison.OrdinalIgnoreCase)
             || host.StartsWith("ftps://", StringComparison.OrdinalIgnoreCase))
         {
-            var scheme = host.IndexOf("://", StringComparison.Ordinal) + 3;
-            host = host[scheme..].TrimEnd('/');
+            var hostStart = host.IndexOf("://", StringComparison.Ordinal) + 3;
+            host = host[hostStart..].TrimEnd('/');
         }
 
         // After stripping, a host that still holds a slash is a full URL with a path, which is

@@ -522,7 +522,7 @@ public partial class MainWindow
     private void InitializeWindowState()
     {
         var state = LoadUiState();
-        var work = SystemParameters.WorkArea;
+        var workArea = SystemParameters.WorkArea;
 
         if (state != null && IsOnScreen(state))
         {
@@ -539,13 +539,13 @@ public partial class MainWindow
         else
         {
             // بلندی را محدود می‌کنیم تا روی مانیتورهای بزرگ بیش از حد کشیده نشود.
-            Width = Math.Max(MinWidth, Math.Min(MaxStartWidth, work.Width * 0.85));
-            Height = Math.Max(MinHeight, Math.Min(MaxStartHeight, work.Height * 0.88));
+            Width = Math.Max(MinWidth, Math.Min(MaxStartWidth, workArea.Width * 0.85));
+            Height = Math.Max(MinHeight, Math.Min(MaxStartHeight, workArea.Height * 0.88));
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
         }
 
         // نمای ذخیره شده؛ اگر نبود روی مانیتورهای کوچک خودکار کمی کوچک‌تر.
-        SetZoom(state?.Zoom ?? (work.Height < 760 ? 0.9 : 1.0));
+        SetZoom(state?.Zoom ?? (workArea.Height < 760 ? 0.9 : 1.0));
 
         Closing += MainWindow_Closing;
         PreviewKeyDown += MainWindow_ZoomKeyDown;

@@ -305,7 +305,7 @@ public partial class MainWindow
 
         var sourceType = JobSourceSqlRadio.IsChecked == true ? "SqlServer" : "Files";
         var sourcePath = JobSourcePathTextBox.Text.Trim();
-        var sqlPassword = JobSqlConnectionPasswordBox.Password;
+        var sqlConnectionString = JobSqlConnectionPasswordBox.Password;
         var sqlStaging = JobSqlStagingTextBox.Text.Trim();
         if (sourceType == "Files")
         {
@@ -321,7 +321,7 @@ public partial class MainWindow
             // typed text must be non-blank.
             var hasConnection = _sqlConnectionMaskDisplayed
                 ? !string.IsNullOrWhiteSpace(target.SqlServer.ConnectionStringEncrypted)
-                : !string.IsNullOrWhiteSpace(sqlPassword);
+                : !string.IsNullOrWhiteSpace(sqlConnectionString);
             if (!hasConnection)
             {
                 error = "رشتهٔ اتصال SQL Server را وارد کنید.";
@@ -413,9 +413,9 @@ public partial class MainWindow
 
         // The typed connection string is encrypted and replaced by the mask at once, so a second
         // save does not encrypt the mask text.
-        if (!_sqlConnectionMaskDisplayed && !string.IsNullOrWhiteSpace(sqlPassword))
+        if (!_sqlConnectionMaskDisplayed && !string.IsNullOrWhiteSpace(sqlConnectionString))
         {
-            target.SqlServer.ConnectionStringEncrypted = _settingsManager.Protect(sqlPassword);
+            target.SqlServer.ConnectionStringEncrypted = _settingsManager.Protect(sqlConnectionString);
             JobSqlConnectionPasswordBox.Password = ExistingSecretMask;
             _sqlConnectionMaskDisplayed = true;
         }

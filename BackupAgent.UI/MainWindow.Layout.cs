@@ -152,14 +152,14 @@ public partial class MainWindow : Window
     internal CheckBox DeleteTemporaryFilesCheckBox = new() { Content = "حذف فایل\u200Cهای موقت" };
     internal TextBlock GeneralStatusTextBlock = new();
 
-    internal TabItem DestinationsTab = new() { Header = "فضای ابری S3" };
+    internal TabItem S3Tab = new() { Header = "فضای ابری S3" };
     internal TextBox S3EndpointTextBox = new();
     internal TextBox S3BucketTextBox = new();
     internal TextBox S3RegionTextBox = new();
     internal TextBox S3KeyPrefixTextBox = new();
     internal PasswordBox S3AccessKeyPasswordBox = new();
     internal PasswordBox S3SecretKeyPasswordBox = new();
-    internal Button SaveBackupButton = new() { Content = "ذخیره" };
+    internal Button SaveS3Button = new() { Content = "ذخیره" };
     internal TextBlock S3StatusTextBlock = new() { TextWrapping = TextWrapping.Wrap };
 
     internal TabItem FtpTab = new() { Header = "FTP" };
@@ -397,23 +397,23 @@ public partial class MainWindow : Window
             MaxPartSizeTextBox,
             MaxRetryCountTextBox,
             DeleteTemporaryFilesCheckBox,
-            CreateButton("ذخیره", SaveBackupSourceButton_Click),
+            CreateButton("ذخیره", SaveGeneralButton_Click),
             GeneralStatusTextBlock));
 
-        // Destinations
+        // S3
         S3AccessKeyPasswordBox.GotFocus += S3AccessKeyPasswordBox_GotFocus;
         S3AccessKeyPasswordBox.LostFocus += S3AccessKeyPasswordBox_LostFocus;
         S3SecretKeyPasswordBox.GotFocus += S3SecretKeyPasswordBox_GotFocus;
         S3SecretKeyPasswordBox.LostFocus += S3SecretKeyPasswordBox_LostFocus;
-        SaveBackupButton.Click += SaveBackupButton_Click;
-        AddTab(DestinationsTab, Stack(
+        SaveS3Button.Click += SaveS3Button_Click;
+        AddTab(S3Tab, Stack(
             S3EndpointTextBox,
             S3BucketTextBox,
             S3RegionTextBox,
             S3KeyPrefixTextBox,
             S3AccessKeyPasswordBox,
             S3SecretKeyPasswordBox,
-            SaveBackupButton,
+            SaveS3Button,
             S3StatusTextBlock));
 
         // FTP

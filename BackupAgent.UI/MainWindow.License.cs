@@ -553,7 +553,7 @@ public partial class MainWindow : Window
         {
             // The address is passed to explorer.exe, which opens it in the default browser,
             // without going through the shell's own process launch.
-            Process.Start(new ProcessStartInfo("explorer.exe", "\"https://vendor.example/products/backup-ai#plans\"")
+            Process.Start(new ProcessStartInfo("explorer.exe", $"\"{PlansUrl}\"")
             { UseShellExecute = false });
         }
         catch
@@ -577,7 +577,7 @@ public partial class MainWindow : Window
             new NavSection("تنظیمات",
             [
                 new NavPage("عمومی", GeneralTab),
-                new NavPage("فضای ابری S3", DestinationsTab),
+                new NavPage("فضای ابری S3", S3Tab),
                 new NavPage("FTP", FtpTab),
                 new NavPage("رمزنگاری", EncryptionTab),
                 new NavPage("هشدار", AlertsTab),

@@ -326,7 +326,7 @@ public partial class MainWindow
         finally { TestTelegramButton.IsEnabled = true; TestProxyButton.IsEnabled = true; }
     }
 
-    private void SaveBackupButton_Click(object sender, RoutedEventArgs e)
+    private void SaveS3Button_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -376,7 +376,7 @@ public partial class MainWindow
         catch (Exception ex) { S3StatusTextBlock.Text = "✗ خطا: " + ex.Message; }
     }
 
-    private void SaveBackupSourceButton_Click(object sender, RoutedEventArgs e)
+    private void SaveGeneralButton_Click(object sender, RoutedEventArgs e)
     {
         try
         {
