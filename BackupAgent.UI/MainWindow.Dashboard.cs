@@ -13,9 +13,9 @@ namespace BackupAgent.UI;
 
 public partial class MainWindow : Window
 {
-	private bool _proxyPasswordMaskDisplayed;
-		private bool _proxyProbeRunning;
-	private bool _proxyProbeRequestedAgain;
+    private bool _proxyPasswordMaskDisplayed;
+    private bool _proxyProbeRunning;
+    private bool _proxyProbeRequestedAgain;
 
     private LicenseResponse? _lastLicense;
     private bool _ftpPasswordMaskDisplayed;
@@ -33,14 +33,14 @@ public partial class MainWindow : Window
 
     private NavSection _currentSection = NavSection.Dashboard;
     private bool _syncingNavigation;
-	private readonly SettingsManager _settingsManager;
+    private readonly SettingsManager _settingsManager;
     private readonly AgentApiClient _agentApiClient;
     private readonly DispatcherTimer _statusTimer;
     private readonly DispatcherTimer _proxyProbeTimer;
     private readonly DispatcherTimer _proxyDebounceTimer;
     private string? _restoreInputFolder;
     private bool _runsLoadedOnce;
-	private bool _encryptionMaskDisplayed;
+    private bool _encryptionMaskDisplayed;
     private AppSettingsDocument _settings = new();
     private const double MaxStartWidth = 1040;
     private const double MaxStartHeight = 700;
