@@ -127,7 +127,7 @@ internal class Program
 			// StartsWithSegments matches "/api" and "/api/..." but not "/apix", so only the API
 			// tree is guarded.
 			if (context.Request.Path.StartsWithSegments("/api")
-				&& !ApiKey.Matches(context.Request.Headers["X-BackupAI-Key"], apiKey))
+				&& !ApiKey.Matches(context.Request.Headers[ApiKey.HeaderName], apiKey))
 			{
 				context.Response.StatusCode = StatusCodes.Status401Unauthorized;
 				await context.Response.WriteAsJsonAsync(new

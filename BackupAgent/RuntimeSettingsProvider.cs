@@ -109,7 +109,7 @@ public class RuntimeSettingsProvider
     public static BackupJobDefinition CreateLegacyJob(AppSettingsDocument document)
         => new()
         {
-            Id = "default",
+            Id = BackupJobDefinition.LegacyJobId,
             Name = "پشتیبان اصلی",
             Enabled = true,
             SourceType = "Files",
@@ -131,7 +131,7 @@ public class RuntimeSettingsProvider
         var document = configuration.Document;
         // Only the default job writes straight under the shared S3 prefix; every other job gets
         // its own sub-prefix.
-        var useLegacyPaths = string.Equals(job.Id, "default", StringComparison.OrdinalIgnoreCase);
+        var useLegacyPaths = string.Equals(job.Id, BackupJobDefinition.LegacyJobId, StringComparison.OrdinalIgnoreCase);
         var legacyPrefix = document.S3.KeyPrefix?.Trim().Trim('/') ?? string.Empty;
         var sqlConnection = string.Empty;
         // The connection string is decrypted only for SQL Server sources, so file jobs never touch
@@ -237,7 +237,7 @@ public class RuntimeSettingsProvider
         if (!string.IsNullOrWhiteSpace(job.LocalPath))
             return job.LocalPath.Trim();
         var root = document.Backup.LocalPath?.Trim() ?? string.Empty;
-        return !string.Equals(job.Id, "default", StringComparison.OrdinalIgnoreCase) && root.Length > 0
+        return !string.Equals(job.Id, BackupJobDefinition.LegacyJobId, StringComparison.OrdinalIgnoreCase) && root.Length > 0
             ? Path.Combine(root, SafeFolderName(job.Name, job.Id))
             : root;
     }

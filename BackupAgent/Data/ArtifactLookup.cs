@@ -29,7 +29,7 @@ public sealed class ArtifactLookup
     /// <summary>Find an existing local path that matches the relative path and fingerprint.</summary>
     public string? FindLocal(string relativePath, string fingerprint)
     {
-        var key = ("local", relativePath.ToUpperInvariant(), fingerprint);
+        var key = (BackupDatabase.ArtifactKindLocal, relativePath.ToUpperInvariant(), fingerprint);
         if (!_items.TryGetValue(key, out var list))
         {
             return null;
@@ -42,7 +42,7 @@ public sealed class ArtifactLookup
     /// <summary>Find an FTP location that matches the relative path and fingerprint.</summary>
     public string? FindFtp(string relativePath, string fingerprint)
     {
-        var key = ("ftp", relativePath.ToUpperInvariant(), fingerprint);
+        var key = (BackupDatabase.ArtifactKindFtp, relativePath.ToUpperInvariant(), fingerprint);
         // Remote locations are not checked for existence; the first recorded one wins.
         return _items.TryGetValue(key, out var list) ? list.FirstOrDefault() : null;
     }
@@ -50,7 +50,7 @@ public sealed class ArtifactLookup
     /// <summary>Find an S3 location that matches the relative path and fingerprint.</summary>
     public string? FindS3(string relativePath, string fingerprint)
     {
-        var key = ("s3", relativePath.ToUpperInvariant(), fingerprint);
+        var key = (BackupDatabase.ArtifactKindS3, relativePath.ToUpperInvariant(), fingerprint);
         return _items.TryGetValue(key, out var list) ? list.FirstOrDefault() : null;
     }
 }

@@ -161,18 +161,18 @@ public sealed class BackupCleanupService
         var prefix = document.S3.KeyPrefix?.Trim().Trim('/').Replace('\\', '/') ?? string.Empty;
         foreach (var artifact in artifacts)
         {
-            if (artifact.Kind == "local")
+            if (artifact.Kind == BackupDatabase.ArtifactKindLocal)
             {
                 // Local archives outside every configured root are skipped silently. They don't
                 // count toward Unverified, which only tracks S3 and FTP.
                 if (localRoots.Any(root => IsWithinDestination(artifact.Location, root))) plan.Local.Add(artifact);
             }
-            else if (artifact.Kind == "ftp")
+            else if (artifact.Kind == BackupDatabase.ArtifactKindFtp)
             {
                 if (ftpDestinations.Contains(artifact.DestinationFingerprint)) plan.Ftp.Add(artifact);
                 else plan.Unverified++;
             }
-            else if (artifact.Kind == "s3")
+            else if (artifact.Kind == BackupDatabase.ArtifactKindS3)
             {
                 // S3 objects must belong to a destination the current configuration can produce
                 // and lie under the current prefix. Anything else is counted as unverified and

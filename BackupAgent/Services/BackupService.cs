@@ -43,7 +43,7 @@ public class BackupService : IBackupService
         {
             StartedAt = DateTime.Now,
             Status = BackupJobStatus.Running,
-            JobId = settings?.JobId ?? "default",
+            JobId = settings?.JobId ?? BackupJobDefinition.LegacyJobId,
             JobName = settings?.JobName ?? string.Empty,
             Trigger = trigger,
             Encrypted = settings?.EncryptionEnabled == true
@@ -389,7 +389,7 @@ public class BackupService : IBackupService
                     // opens its own connection.
                     if (existingPath is not null && await FtpFileExistsAsync(existingPath, settings, cancellationToken))
                     {
-                        ftpResult = CreateSkippedResult("FTP", encrypt);
+                        ftpResult = CreateSkippedResult(FtpBackupDestination.DestinationName, encrypt);
                         ftpResult.FtpDestinationFingerprint = ftpFingerprint;
                         ftpResult.FtpRemotePath = existingPath;
                         _logger.Info("FTP destination skipped: source content is unchanged and the prior file exists.");
@@ -880,7 +880,7 @@ public class BackupService : IBackupService
     {
         var result = new BackupDestinationResult
         {
-            DestinationName = "FTP",
+            DestinationName = FtpBackupDestination.DestinationName,
             StartedAt = DateTime.Now,
             FtpDestinationFingerprint = ftpFingerprint,
             Encrypted = settings.EncryptionEnabled

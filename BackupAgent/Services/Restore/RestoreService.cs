@@ -292,7 +292,7 @@ public sealed class RestoreService
     {
         // Local copies win because they need no download and are never deleted afterwards
         // (Temporary is false).
-        foreach (var item in candidates.Where(item => item.Kind == "local"))
+        foreach (var item in candidates.Where(item => item.Kind == BackupDatabase.ArtifactKindLocal))
         {
             if (File.Exists(item.Location))
             {
@@ -301,7 +301,7 @@ public sealed class RestoreService
         }
 
         Exception? lastError = null;
-        foreach (var item in candidates.Where(item => item.Kind == "s3"))
+        foreach (var item in candidates.Where(item => item.Kind == BackupDatabase.ArtifactKindS3))
         {
             // S3 is skipped only when it is both disabled and has no access key, so copies made
             // before S3 was switched off still download while keys remain.
@@ -322,7 +322,7 @@ public sealed class RestoreService
             }
         }
 
-        foreach (var item in candidates.Where(item => item.Kind == "ftp"))
+        foreach (var item in candidates.Where(item => item.Kind == BackupDatabase.ArtifactKindFtp))
         {
             if (!s3Settings.FtpBackupEnabled)
             {
