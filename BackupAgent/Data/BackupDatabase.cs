@@ -685,14 +685,14 @@ public sealed class BackupDatabase
         using var command = connection.CreateCommand();
         // One parameter is made per id ($r0, $r1, …). The names are matched to the ids by position
         // in the same enumeration order.
-        var items = runIds.Select((_, index) => "$r" + index).ToList();
+        var parameterNames = runIds.Select((_, index) => "$r" + index).ToList();
         command.CommandText =
             "SELECT COUNT(DISTINCT a.id) FROM run_artifacts ra JOIN artifacts a ON a.id = ra.artifact_id " +
-            "WHERE a.deleted_utc IS NULL AND ra.run_id IN (" + string.Join(",", items) + ")";
+            "WHERE a.deleted_utc IS NULL AND ra.run_id IN (" + string.Join(",", parameterNames) + ")";
         var i = 0;
         foreach (var runId in runIds)
         {
-            command.Parameters.AddWithValue(items[i++], runId);
+            command.Parameters.AddWithValue(parameterNames[i++], runId);
         }
 
         return Convert.ToInt32(command.ExecuteScalar(), CultureInfo.InvariantCulture);

@@ -6,7 +6,6 @@ using BackupAgent.Services.Security;
 using BackupAgent.Services.Sources;
 using System.IO.Compression;
 using System.Security.Cryptography;
-using Path = System.IO.Path;
 
 namespace BackupAgent.Services;
 
@@ -863,8 +862,7 @@ public class BackupService : IBackupService
 
     private async Task<bool> FtpFileExistsAsync(string remotePath, BackupSettings settings, CancellationToken cancellationToken)
     {
-        var session = new FtpUploadSession(settings, _logger);
-        await using var _ = session;
+        await using var session = new FtpUploadSession(settings, _logger);
         return await session.ExistsAsync(remotePath, cancellationToken);
     }
 

@@ -64,8 +64,8 @@ public class LocalBackupService
                 .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             // The separator is appended to the root before the prefix test, so a sibling such as
             // "Backup2" does not pass as inside "Backup".
-            string candidateParent = Path.GetFullPath(Path.Combine(destinationRoot, normalized));
-            if (!candidateParent.StartsWith(
+            string candidatePath = Path.GetFullPath(Path.Combine(destinationRoot, normalized));
+            if (!candidatePath.StartsWith(
                     destinationRoot + Path.DirectorySeparatorChar,
                     StringComparison.OrdinalIgnoreCase))
             {
@@ -76,7 +76,7 @@ public class LocalBackupService
 
             // The relative path ends with the file name, so its directory becomes the parent
             // folder for the copy.
-            parentDirectory = Path.GetDirectoryName(candidateParent) ?? destinationDirectory;
+            parentDirectory = Path.GetDirectoryName(candidatePath) ?? destinationDirectory;
         }
 
         try

@@ -60,7 +60,7 @@ public class LocalBackupDestination : IBackupDestination
 
             result.LocalDestinationFingerprint = CreateDestinationFingerprint(settings.LocalBackupPath);
 
-            var copiedPath = await _localBackupService.CopyAsync(
+            result.LocalFilePath = await _localBackupService.CopyAsync(
                 filePath,
                 settings.LocalBackupPath,
                 settings.MaxRetryCount,
@@ -72,7 +72,6 @@ public class LocalBackupDestination : IBackupDestination
                 null,
                 null);
 
-            result.LocalFilePath = copiedPath;
             result.RetryCount = retryCount;
             result.Success = true;
             result.CompletedAt = DateTime.Now;

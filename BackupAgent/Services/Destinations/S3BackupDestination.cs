@@ -43,7 +43,7 @@ public sealed class S3BackupDestination : IBackupDestination
                 AuthenticationRegion = string.IsNullOrWhiteSpace(settings.S3Region) ? "us-east-1" : settings.S3Region.Trim(),
                 MaxErrorRetry = 2
             };
-            var prefixItems = settings.S3KeyPrefix.Trim().Trim('/').Replace('\\', '/');
+            var keyPrefix = settings.S3KeyPrefix.Trim().Trim('/').Replace('\\', '/');
             // The timestamp uses UTC and the "yyyy/MM/dd/HHmmss" pattern, giving keys such as
             // "prefix/2024/05/01/134502/file.bak-<guid>".
             var uploadSegment = DateTime.UtcNow.ToString("yyyy/MM/dd/HHmmss", CultureInfo.InvariantCulture);
@@ -63,7 +63,7 @@ public sealed class S3BackupDestination : IBackupDestination
             // in the same second never overwrite each other.
             objectName = $"{objectName}-{Guid.NewGuid():N}";
             // An empty prefix yields a key with no leading slash.
-            var key = string.IsNullOrEmpty(prefixItems) ? uploadSegment + "/" + objectName : $"{prefixItems}/{uploadSegment}/{objectName}";
+            var key = string.IsNullOrEmpty(keyPrefix) ? uploadSegment + "/" + objectName : $"{keyPrefix}/{uploadSegment}/{objectName}";
             using var client = new AmazonS3Client(credentials, s3Config);
             using var transfer = new TransferUtility(client, new TransferUtilityConfig { ConcurrentServiceRequests = 2 });
             while (true)

@@ -113,15 +113,15 @@ public static partial class RestoreEngine
                 fileName = fileName[..^".enc".Length];
 
             // Strip the "_<time>" suffix and keep only the newest copy of each file.
-            var fingerprint = LocalTimestampPattern().Match(fileName);
+            var timestampMatch = LocalTimestampPattern().Match(fileName);
             // Both branches pad to the same 40-character width so that CompareOrdinal ranks a name
             // timestamp and a file-time fallback consistently. Both are local time, as the names are
             // written, and the zero-padded fixed format makes lexical order equal chronological order.
-            var timestamp = fingerprint.Success
-                ? fingerprint.Value.TrimStart('_').PadRight(40, '0')
+            var timestamp = timestampMatch.Success
+                ? timestampMatch.Value.TrimStart('_').PadRight(40, '0')
                 : File.GetLastWriteTime(file).ToString("yyyy-MM-dd_HH-mm-ss").PadRight(40, '0');
-            if (fingerprint.Success)
-                fileName = fileName.Remove(fingerprint.Index, fingerprint.Length);
+            if (timestampMatch.Success)
+                fileName = fileName.Remove(timestampMatch.Index, timestampMatch.Length);
             // The key is the restored path with the timestamp removed, so
             // "a_2024-01-02_03-04-05.txt" and "a_2024-02-01_00-00-00.txt" compete for the same
             // "a.txt".
